@@ -70,7 +70,7 @@ namespace MLearning
 
         public BoostedTree(String modelDir,String fileName,int treeNum)
         {
-            m_modelFileName = fileName;
+            m_modelFileName = modelDir + fileName;
             StreamReader reader = File.OpenText(modelDir+fileName);
             String line = reader.ReadLine();
             m_intercept = Convert.ToDouble(line);

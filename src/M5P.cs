@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.IO;
 using System.Collections;
-using DotNumerics.Optimization;
 
 namespace MLearning
 {
@@ -106,7 +105,7 @@ namespace MLearning
                             curNormalizedCoeff[j] = n.m_regModels[i].m_coeff[j];
                         }
 
-                        RTreeNode parent = null;
+                        RTreeNode parent;
                         // Walks from the leaf up to the root. At each step the result is blended
                         // with the parent's model, weighted by the child's sample count n against
                         // the smoothing coefficient k.
@@ -468,10 +467,10 @@ namespace MLearning
             if (node.m_rightIndex != -1)
             {
                 arr.Add(node.m_intputVarIndex);
-                RTreeNode r = null;
+                RTreeNode r;
                 m_nodes.TryGetValue(node.m_rightIndex, out r);
                 arrR = getUnderParams(r);
-                RTreeNode l = null;
+                RTreeNode l;
                 m_nodes.TryGetValue(node.m_leftIndex, out l);
                 arrL = getUnderParams(l);
 

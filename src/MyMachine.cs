@@ -388,7 +388,7 @@ namespace MLearning
             for (int i = 0; i < model.T; i++)
             {                
                 //build regression model
-                genModels[2 * i] = RegressionModel.initFromTrainFile(Directory.GetCurrentDirectory() + "\\", tempFile, modelDir);
+                genModels[2 * i] = RegressionModel.initFromTrainFile(Directory.GetCurrentDirectory() + Path.DirectorySeparatorChar, tempFile, modelDir);
                 
                 //update train set
                 for (int j = 0; j < input.GetLength(0); j++)
@@ -416,8 +416,12 @@ namespace MLearning
                 // Every round uses the same fixed SVM settings and ignores the caller's tuning.
                 // The only input from the caller's model is T, the number of rounds.
                 Model m = new Model(2, 0.1, -1, 0.00001, -1, 1, 0.2, Scale.Mean0STD1, Tool.LIB_SVM, false, -1, modelLambdas);
-                genModels[2 * i + 1] = SVMModel.initFromTrainFile(Directory.GetCurrentDirectory() + "\\",
+                genModels[2 * i + 1] = SVMModel.initFromTrainFile(Directory.GetCurrentDirectory() + Path.DirectorySeparatorChar,
                         tempFile, modelDir, m);
+                // Both models of this round are in memory: their files go, so that the next round
+                // (and the next Zig) trains on its own residuals instead of loading these.
+                genModels[2 * i].deleteModelFile();
+                genModels[2 * i + 1].deleteModelFile();
             }
 
             return new Zig(genModels);

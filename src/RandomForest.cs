@@ -116,7 +116,7 @@ namespace MLearning
                 }
                 DateTime dt2 = DateTime.Now;
                 Console.WriteLine("finished building model in" + (dt2 - dt1).TotalMinutes + " minutes");
-                MLearning.SqlQueries.SqlQueries.randomForestR2Text(con, "rf1",modelDir + modelFileName,model.T);
+                SqlQueries.SqlQueries.randomForestR2Text(con, "rf1",modelDir + modelFileName,model.T);
                 // Clearing the R workspace and collecting twice frees the session's memory before
                 // the connector is closed.
                 con.EvaluateNoReturn("remove(list = objects())");
@@ -171,7 +171,7 @@ namespace MLearning
                         isClass = true;
                     }
                     Model param = new Model(-1,0.0,Math.Abs(model.C),-1,-1.0,(Int32)model.R,-1.0,Scale.Mean0STD1,Tool.PCR,true,-1,bestVec);
-                    pcr = Utils.initParamPCRAndData(param,isClass,modelDir,trainDir, trainFile, out data);
+                    pcr = Utils.initParamPCRAndData(param,isClass,modelDir,trainDir, trainFile, ref data);
                 }
                 else
                 {

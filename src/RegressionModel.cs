@@ -350,7 +350,8 @@ namespace MLearning
                         string[] firstLineSeperated = firstLine.Split(charTabSeperator);
                         attrCount = firstLineSeperated.Length - 1;                        
                     }
-                    readFile.ReadLine();
+                    else
+                        readFile.ReadLine();
                     pattCount++;
                 }
                 readFile.Close();
@@ -441,7 +442,8 @@ namespace MLearning
                     string[] firstLineSeperated = firstLine.Split(charTabSeperator);
                     attrCount = firstLineSeperated.Length - 1;
                 }                                              
-                readFile.ReadLine();
+                else
+                    readFile.ReadLine();
                 pattCount++;
             }
             readFile.Close();
@@ -571,10 +573,7 @@ namespace MLearning
             readFile.Dispose();
 
             RegressionModel m = new RegressionModel(coeffs);
-            // Only the file name is stored here, without modelDir. deleteModelFile then resolves
-            // it against the working directory, whereas the training constructor stores the full
-            // path.
-            m.m_modelFileName = coeffFileName;
+            m.m_modelFileName = modelDir + coeffFileName;
             return m;
 
         }

@@ -54,16 +54,15 @@ namespace MLearning
 
             for (int i = 0; i < means.Length; i++)
             {
-                // The first stored statistics row is squared on load.
-                means[i] = Math.Pow(Convert.ToDouble(meanList[i]), 2);
+                means[i] = Convert.ToDouble(meanList[i]);
                 vars[i] = Convert.ToDouble(varsList[i]);
             }
 
             sr.Close();
             sr.Dispose();
 
-            RidgeRegression res = new RidgeRegression(coeff, vars, means);
-            res.m_modelFileName = modelFile;
+            RidgeRegression res = new RidgeRegression(coeff, means, vars);
+            res.m_modelFileName = modelDir + modelFile;
             return res;
         }
 

@@ -10,7 +10,6 @@ using DotNumerics.LinearAlgebra;
 
 
 namespace MLearning {
-    public enum FileFormat { SPACE_SEPERATED, TAB_SPACE, LIB_SVM }
 
     public struct GroveData {
         public int m_numOfTrees;
@@ -197,7 +196,7 @@ namespace MLearning {
                     else if (scale == Scale.Mean0) {
                         retVal[rowIndex, columnIndex] = (data[rowIndex, columnIndex] - means[columnIndex - 1]);
                     }
-                    else if (scale == Scale.None) {
+                    else if (scale == Scale.False) {
                         retVal[rowIndex, columnIndex] = data[rowIndex, columnIndex];
                     }
                 }
@@ -264,7 +263,7 @@ namespace MLearning {
                     else if (scale == Scale.Mean0) {
                         data[rowIndex, columnIndex] = (data[rowIndex, columnIndex] - means[columnIndex - 1]);
                     }
-                    else if (scale == Scale.None) {
+                    else if (scale == Scale.False) {
                         data[rowIndex, columnIndex] = data[rowIndex, columnIndex];
                     }
                 }
@@ -478,7 +477,7 @@ namespace MLearning {
                     double val = Math.Round(data[i, j], 8);
                     if (format == FileFormat.LIB_SVM)
                         line = line + " " + j + ":" + val;
-                    else if (format == FileFormat.SPACE_SEPERATED)
+                    else if (format == FileFormat.REGULAR)
                         line = line + " " + val;
                     else if (format == FileFormat.TAB_SPACE)
                         line = line + "\t" + val;
