@@ -69,15 +69,15 @@ namespace MLearning
                 while (reader.Peek() != -1)
                 {
                     string temp = reader.ReadLine();
-                    // A tree starts at a non-"#" line and takes the next numOfRowInModelFile lines
-                    // with it, so each tree spans numOfRowInModelFile+1 lines in the file.
+                    // A tree starts at a non-"#" line and takes the next numOfRowInModelFile - 1
+                    // lines with it, so each tree spans the numOfRowInModelFile lines toFile wrote.
                     if (temp != "#")
                     {
                         // Every tree is copied through the same scratch file in the working
                         // directory and parsed from there, so it is overwritten once per tree.
                         StreamWriter tempWriter = new StreamWriter("regTree.txt",false);
                         tempWriter.WriteLine(temp);
-                        for (int k = 0; k < RegressionTree.numOfRowInModelFile; k++)
+                        for (int k = 0; k < RegressionTree.numOfRowInModelFile - 1; k++)
                         {
                             temp = reader.ReadLine();
                             tempWriter.WriteLine(temp);
@@ -341,7 +341,7 @@ namespace MLearning
                     }
                 }
                 int leafsLim = internalNodes + 1;
-                Model optimalModelInNode = new Model(1, minSamplesInNode, -1, -1, -1, leafsLim, -1, Scale.False, Tool.REG_TREE, true, 2, null);
+                Model optimalModelInNode = new Model(minSamplesInNode, 1, -1, -1, -1, leafsLim, -1, Scale.False, Tool.REG_TREE, true, 2, null);
                 currentGrove[c] = new RegressionTree(data, optimalModelInNode, valid);
                 currentGrove[c].pruntTreeComplexCost(internalNodes);
 
@@ -447,7 +447,8 @@ namespace MLearning
             // The file is rebuilt from scratch, because each tree appends to it and "#" is written
             // after each grove.
             System.IO.File.Delete(fileName);
-            for (int i = 0; i < m_groves.Length; i++)
+            // While training, the groves not built yet are still null: only those built are saved.
+            for (int i = 0; i < m_groves.Length && m_groves[i] != null; i++)
             {
                 for (int k = 0; k < m_groves[i].Length; k++)
                 {

@@ -398,7 +398,7 @@ namespace MLearning
                 String depStr = arrayStr[2].Substring(0, arrayStr[2].Length - 4);
                 int depth = Convert.ToInt32(depStr);
 
-                String PCRParamFile = "PCRParam#" + fileName + "#D" + depth + "W" + pcr + "ScaleMean0STD1.txt";
+                String PCRParamFile = "PCRParam#" + fileName + "#D" + depth + "W" + Math.Abs(pcr) + "ScaleMean0STD1.txt";
                 pcrObj = PCR.initFromModelFile3(modelDir, PCRParamFile);
             }
 

@@ -36,7 +36,7 @@ namespace MLearning
 
         /// <summary>
         /// Reuses a saved model when a file for the same train file and T, C, G, D values already
-        /// exists in modelDir; otherwise trains, smooths, prunes and saves a new one. Directories
+        /// exists in modelDir; otherwise trains, prunes, smooths and saves a new one. Directories
         /// are joined by plain concatenation, so they must end with a separator.
         /// </summary>
         public static M5P initFromTrainFile(string trainDir, string trainFile, string modelDir, Model model)
@@ -59,13 +59,11 @@ namespace MLearning
                     valid[i] = i;
                 }
 
-                // The order is build, smooth, prune, save. The leaf coefficients written to the
-                // file are the smoothed ones.
+                // The order is build, prune, smooth, save, as in makeManyModels, which saves under
+                // the same name. The leaf coefficients written to the file are the smoothed ones.
                 M5P m = new M5P(data, model, valid);
+                m.prune(0, 0, model.D);
                 m.smooth(model.G);
-                // Calls the two-argument overload, so the second argument is treated as the error
-                // type: 0 means absolute error and 1 means squared error.
-                m.prune(0, model.D);
                 m.m_modelFileName = modelDir + modelFile;
                 m.toFile(modelDir + modelFile, false, 0);
                 return m;
@@ -750,8 +748,7 @@ namespace MLearning
 
                         M5P newModel = m.deepCopy(ci);
                         // Pruning depends only on the error measure D, and smoothing comes after
-                        // it here, unlike the single-model path in initFromTrainFile. A copy has
-                        // one model, so both use index 0.
+                        // it. A copy has one model, so both use index 0.
                         newModel.prune(0, 0, hyperParamsD[di]);
                         newModel.smooth(hyperParamsG[gi]);
                         newModel.toFile(modelDir + modelFile, false, 0);

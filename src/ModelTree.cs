@@ -508,6 +508,7 @@ namespace MLearning
                             maxCorr2 = xSD[1];
                             cutParam = j;
                             cutIndex = i;
+                            prevSE = currSE + currSE2;
 
 
                             // The cut value is placed midway to the next larger value. For

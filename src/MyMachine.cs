@@ -199,8 +199,8 @@ namespace MLearning
                 Console.WriteLine("in MyMachine C-tor" + model.ToString2());
             }
             // When training, a tool with no branch here leaves m_myModel null, and later calls
-            // will throw. The branches that load from a file cover fewer tools: AVERAGE, UNIFIED,
-            // Zig and MY_BST_TREE have none.
+            // will throw. The branches that load from a file cover fewer tools: AVERAGE, UNIFIED
+            // and Zig have none.
             if (!fromModelFile)//model object is well defined.
             {
               
@@ -304,6 +304,10 @@ namespace MLearning
                 else if (model.svm == Tool.REG_TREE)
                 {
                     m_myModel = RegressionTree.initFromModelFile(modelDir, modelFile);
+                }
+                else if (model.svm == Tool.MY_BST_TREE)
+                {
+                    m_myModel = BoostedTree.initFromModelFile2(modelDir, modelFile);
                 }
                 else if (model.svm == Tool.AG)
                 {

@@ -92,11 +92,10 @@ namespace MLearning
 
             }
 
-            double[] xx = new double[n];
-            for (int i = 0; i < n; i++) xx[i] = data[i, 0];
+            double[] xx = new double[n + 1];
+            for (int i = 0; i < n + 1; i++) xx[i] = data[i, 0];
             // The argument order maps the slope array to m_b and the cubic array to m_d. xx keeps
-            // only the first n knots, which are the left ends of the segments, so the last x is
-            // not stored.
+            // all n + 1 knots: the left ends of the n segments and the last x.
             return new NaturalSpline(xx, y, d, ft, b);
 
         }
@@ -130,10 +129,10 @@ namespace MLearning
             }
             else
             {
-                // Outside the stored knot range, only the constant and slope of the first or last
-                // stored segment are used. This gives a straight-line extrapolation.
+                // Outside the knot range, only the constant and slope of the first or last
+                // segment are used. This gives a straight-line extrapolation.
                 int m = 0;
-                if (x > m_x[m_x.Length-1]) m = m_x.Length - 1;
+                if (x > m_x[m_x.Length-1]) m = m_x.Length - 2;
                 pred = m_a[m] + m_b[m] * (x - m_x[m]);
             }
 

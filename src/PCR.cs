@@ -142,9 +142,9 @@ namespace MLearning
             double[] reOrderVals;
             int[] reOrderIndices = getEig(data, out W, out EigVals, respVec, out reOrderVals);
             
-            // W within 1e-5 of 1 keeps plain SVD order here; in makeManyModels it is W near 0 that
-            // does so, so the same W value selects different orders in the two paths.
-            if (Math.Abs((double)model.W - 1) < 0.00001)
+            // W near 0 keeps plain SVD order, as in makeManyModels; any other W uses the
+            // correlation ranking.
+            if (Math.Abs((double)model.W) < 0.00001)
                 for (int i = 0; i < reOrderIndices.Length; i++)
                     reOrderIndices[i] = i;
             
@@ -368,6 +368,7 @@ namespace MLearning
                 double[] dummy = new double[1];
                 PCR PCRmodel = new PCR(trainDir, trainFile, model, dummy);
                 PCRmodel.toFile(modelDir + modelFileName);
+                PCRmodel.m_modelFileName = modelDir + modelFileName;
                 return PCRmodel;
             }
             else
@@ -577,7 +578,7 @@ namespace MLearning
                 count++;
             }
             PCR model = new PCR(coeffs);
-            model.m_modelFileName = modelFileName;
+            model.m_modelFileName = modelDir + modelFileName;
             return model;
         }
     }

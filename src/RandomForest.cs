@@ -270,8 +270,8 @@ namespace MLearning
                 string clusterCountStr = words1[3].Substring(0,words1[3].Length-4);
                 int clusterCount = Convert.ToInt32(clusterCountStr);
                 // The projection file name must match the one Utils.initParamPCRAndData wrote
-                // during training: D is the cluster count and W the class flag.
-                string pcrName = "PCRParam#" + trainFile + "#" + "D" + clusterCount + "W" + isClass + "ScaleMean0STD1.txt";
+                // during training: D is the cluster count and W the class flag's absolute value.
+                string pcrName = "PCRParam#" + trainFile + "#" + "D" + clusterCount + "W" + Math.Abs(isClass) + "ScaleMean0STD1.txt";
                 pcr = MLearning.PCR.initFromModelFile3(modelDir, pcrName);
             }
             

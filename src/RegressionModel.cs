@@ -42,9 +42,8 @@ namespace MLearning
         }
 
         /// <summary>
-        /// Each row of data is laid out as target in column 0 and features after it. Only the first
-        /// valid.Length rows are used; the entries of valid are never read, only the array's
-        /// length. Every data row must have as many columns as data[0].
+        /// Each row of data is laid out as target in column 0 and features after it. Only the rows
+        /// that valid lists are used. Every data row must have as many columns as data[0].
         /// </summary>
         public RegressionModel(double[][] data, int[] valid)
         {
@@ -53,13 +52,13 @@ namespace MLearning
             int k = 0;
             for (int i = 0; i < valid.Length; i++)
             {
-                data_ans[new int[] { k, 0 }] = data[i][0];
+                data_ans[new int[] { k, 0 }] = data[valid[i]][0];
                 // Column 0 of the design matrix is a constant 1, so m_coeff[0] becomes the
                 // intercept and m_coeff[j] pairs with data[i][j].
                 data_ag[new int[] { k, 0 }] = 1;
-                for (int j = 1; j < data[i].Length; j++)
+                for (int j = 1; j < data[valid[i]].Length; j++)
                 {
-                    data_ag[new int[] { k, j }] = data[i][j];
+                    data_ag[new int[] { k, j }] = data[valid[i]][j];
                 }
                 k = k + 1;
             }
