@@ -62,7 +62,6 @@ namespace MLearning.Tests
             double[][] rows = Rows(40, 1, x => 3 * x[1] + 1);
             MyMachine m = MyMachine.initFromTrainFile(Dir, Write("train.txt", rows), Dir, M(Tool.Zig, T: 2));
             Assert.True(Rmse(m, rows) < 0.01);
-            File.Delete("temp.txt");
         }
 
         [Fact]

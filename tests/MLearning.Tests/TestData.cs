@@ -25,6 +25,9 @@ namespace MLearning.Tests
         public void Dispose()
         {
             Directory.Delete(Dir, true);
+            // Scratch files that some learners leave in the working folder.
+            foreach (string f in Directory.GetFiles(".", "tempGroveT*.txt").Concat(new[] { "regTree.txt", "temp.txt" }))
+                File.Delete(f);
         }
 
         /// <summary>n rows of [f(x), x1..xk] with x uniform in [-3, 3] plus Gaussian noise on the target.</summary>
@@ -78,10 +81,15 @@ namespace MLearning.Tests
         {
             string file = trained.getModelFileName();
             MyMachine reloaded = MyMachine.initFromModelFile(Path.GetDirectoryName(file) + "/", Path.GetFileName(file), model);
-            double[] a = Predict(trained, rows), b = Predict(reloaded, rows);
-            for (int i = 0; i < a.Length; i++)
-                Assert.Equal(a[i], b[i], tol);
+            AssertClose(Predict(trained, rows), Predict(reloaded, rows), tol);
             return reloaded;
+        }
+
+        protected static void AssertClose(double[] expected, double[] actual, double tol = 1e-9)
+        {
+            Assert.Equal(expected.Length, actual.Length);
+            for (int i = 0; i < expected.Length; i++)
+                Assert.Equal(expected[i], actual[i], tol);
         }
     }
 }
