@@ -85,6 +85,19 @@ namespace MLearning.Tests
             return reloaded;
         }
 
+        /// <summary>
+        /// Trains through MyMachine, checks that predictions follow the targets, that the saved
+        /// file reloads to the same predictions and that a second train call loads it.
+        /// </summary>
+        protected MyMachine AssertTrainsAndReloads(Model model, string trainFile, double[][] rows, double maxRmseShare)
+        {
+            MyMachine m = MyMachine.initFromTrainFile(Dir, trainFile, Dir, model);
+            Assert.True(Rmse(m, rows) < maxRmseShare * Spread(rows));
+            AssertReloads(m, model, rows);
+            Assert.Equal(Predict(m, rows), Predict(MyMachine.initFromTrainFile(Dir, trainFile, Dir, model), rows));
+            return m;
+        }
+
         protected static void AssertClose(double[] expected, double[] actual, double tol = 1e-9)
         {
             Assert.Equal(expected.Length, actual.Length);

@@ -32,11 +32,7 @@ namespace MLearning.Tests
         public void J9_MyBstTree_FollowsTargetAndReloads(double W, double R)
         {
             Model model = M(Tool.MY_BST_TREE, T: 60, D: 4, G: 0.2, NU: 0.8, C: 5, W: W, R: R);
-            MyMachine m = MyMachine.initFromTrainFile(Dir, Write("train.txt", m_rows), Dir, model);
-
-            Assert.True(Rmse(m, m_rows) < 0.3 * Spread(m_rows));
-            AssertReloads(m, model, m_rows);
-            Assert.Equal(Predict(m, m_rows), Predict(MyMachine.initFromTrainFile(Dir, "train.txt", Dir, model), m_rows));
+            MyMachine m = AssertTrainsAndReloads(model, Write("train.txt", m_rows), m_rows, 0.3);
 
             // J18: the ranges [0, k) and [k, T) add up to the whole sum.
             BoostedTree bst = BoostedTree.initFromModelFile2(Dir, Path.GetFileName(m.getModelFileName()));
@@ -48,11 +44,7 @@ namespace MLearning.Tests
         public void J10_AdditiveGroves_TrainsAndReloadsSeveralGroves()
         {
             Model model = M(Tool.AG, T: 3, G: 4, D: 2, NU: 0.8, W: 0.001);
-            MyMachine m = MyMachine.initFromTrainFile(Dir, Write("train.txt", m_rows), Dir, model);
-
-            Assert.True(Rmse(m, m_rows) < 0.3 * Spread(m_rows));
-            AssertReloads(m, model, m_rows);
-            Assert.Equal(Predict(m, m_rows), Predict(MyMachine.initFromTrainFile(Dir, "train.txt", Dir, model), m_rows));
+            MyMachine m = AssertTrainsAndReloads(model, Write("train.txt", m_rows), m_rows, 0.3);
 
             // J18: the groves' mean over [0, 1) and [1, 3), weighted by their sizes.
             AdditiveGroves ag = AdditiveGroves.initFromModelFile(Dir, Path.GetFileName(m.getModelFileName()));
@@ -75,11 +67,7 @@ namespace MLearning.Tests
         public void J11_MyRandForest_PredictsAndReloads(double C, double R)
         {
             Model model = M(Tool.MY_RAND_FOREST, T: 20, D: 3, G: 1, NU: 1, W: 1, C: C, R: R);
-            MyMachine m = MyMachine.initFromTrainFile(Dir, Write("train.txt", m_rows), Dir, model);
-
-            Assert.True(Rmse(m, m_rows) < 0.3 * Spread(m_rows));
-            AssertReloads(m, model, m_rows);
-            Assert.Equal(Predict(m, m_rows), Predict(MyMachine.initFromTrainFile(Dir, "train.txt", Dir, model), m_rows));
+            MyMachine m = AssertTrainsAndReloads(model, Write("train.txt", m_rows), m_rows, 0.3);
 
             // J18: the mean over [0, 5) and [5, 20), weighted by their sizes.
             RandomForest rf = RandomForest.initFromModelFile2(Dir, Path.GetFileName(m.getModelFileName()));
