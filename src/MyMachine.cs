@@ -422,6 +422,16 @@ namespace MLearning
                 Model m = new Model(2, 0.1, -1, 0.00001, -1, 1, 0.2, Scale.Mean0STD1, Tool.LIB_SVM, false, -1, modelLambdas);
                 genModels[2 * i + 1] = SVMModel.initFromTrainFile(Directory.GetCurrentDirectory() + Path.DirectorySeparatorChar,
                         tempFile, modelDir, m);
+                // Takes this round's SVM fit off the targets too, so the next round fits only what
+                // both stages of this one left.
+                for (int j = 0; j < input.GetLength(0); j++)
+                {
+                    double[] vector = new double[input.GetLength(1)];
+                    for (int k = 0; k < vector.Length; k++)
+                        vector[k] = input[j, k];
+                    input[j, 0] -= genModels[2 * i + 1].getRes(vector);
+                }
+                Utils.writeFile(tempFile, input, FileFormat.REGULAR);
                 // Both models of this round are in memory: their files go, so that the next round
                 // (and the next Zig) trains on its own residuals instead of loading these.
                 genModels[2 * i].deleteModelFile();

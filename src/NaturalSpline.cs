@@ -129,11 +129,18 @@ namespace MLearning
             }
             else
             {
-                // Outside the knot range, only the constant and slope of the first or last
-                // segment are used. This gives a straight-line extrapolation.
+                // Outside the knot range the curve goes on as a straight line: left of the first
+                // knot with the first segment's constant and slope, right of the last knot along
+                // the tangent at the last knot (the last segment's slope at its right end).
                 int m = 0;
-                if (x > m_x[m_x.Length-1]) m = m_x.Length - 2;
-                pred = m_a[m] + m_b[m] * (x - m_x[m]);
+                double slope = m_b[0];
+                if (x > m_x[m_x.Length-1])
+                {
+                    m = m_x.Length - 1;
+                    double h = m_x[m] - m_x[m - 1];
+                    slope = m_b[m - 1] + 2 * m_c[m - 1] * h + 3 * m_d[m - 1] * h * h;
+                }
+                pred = m_a[m] + slope * (x - m_x[m]);
             }
 
             return pred;

@@ -106,7 +106,7 @@ namespace MLearning
             double[,] tempArr;
             try
             {
-                tempArr = Utils.scaleDataArr(dataArr, Scale.Mean0STD1, ref means, ref vars, ref skews, ref kurts, -1, 1); 
+                tempArr = Utils.scaleDataArr(dataArr, model.scale, ref means, ref vars, ref skews, ref kurts, -1, 1); 
                 // Flattens predictors column by column, skipping the response column, to match the
                 // column-major layout the ILArray constructor receives below.
                 dataArrArr = new double[tempArr.GetLength(0) * (tempArr.GetLength(1) - 1)];
@@ -123,7 +123,7 @@ namespace MLearning
                 GC.Collect();
                 // Falls back to the file-based scaler when scaling in memory throws, which returns
                 // the flattened predictors directly.
-                dataArrArr = Utils.scaleDataArrByFile(ref dataArr, Scale.Mean0STD1, ref means, ref vars, ref skews, ref kurts, -1, 1);
+                dataArrArr = Utils.scaleDataArrByFile(ref dataArr, model.scale, ref means, ref vars, ref skews, ref kurts, -1, 1);
                 GC.Collect();
             }
 

@@ -12,6 +12,7 @@ namespace MLearning
         // 0 - not scaled
         // 1 - true scale, 0-1
         // 2 - mean 0, std 1 scaling
+        // 3 - mean 0 scaling
 
         private double[] m_mins;
         private double[] m_maxs;
@@ -64,6 +65,12 @@ namespace MLearning
                     // z-score that uses the square root of the stored variance. A variance of zero
                     // divides by zero.
                     ret[i + 1] = (input[i + 1] - m_means[i]) / Math.Sqrt(m_vars[i]);
+                }
+
+                // 3 - mean 0 scaling
+                if (m_scale == Scale.Mean0)
+                {
+                    ret[i + 1] = input[i + 1] - m_means[i];
                 }
             }
 
