@@ -62,6 +62,11 @@ namespace MLearning.Tests
             // than the two largest components.
             double[] errs = new[] { 0.0, 1 }.Select(W => Rmse(PCR.initFromTrainFile(Dir, "train.txt", Dir, M(Tool.PCR, C: 0.5, D: 2, W: W, scale: Scale.Mean0STD1)), rows)).ToArray();
             Assert.True(errs[1] < errs[0]);
+
+            // Centred only, all components and no ridge: the least-squares line.
+            double r2;
+            AssertClose(RegressionModel.calcRegressionModel(Utils.jaggedArrToReg(rows), true, out r2),
+                        PCR.initFromTrainFile(Dir, "train.txt", Dir, M(Tool.PCR, D: 4, scale: Scale.Mean0)).m_coeff, 1e-6);
         }
 
         [Fact]
@@ -99,6 +104,10 @@ namespace MLearning.Tests
             NaturalSpline ns = NaturalSpline.init(knots);
             for (int i = 0; i < knots.GetLength(0); i++)
                 Assert.Equal(knots[i, 1], ns.getRes(new[] { 0, knots[i, 0] }), 1e-9);
+            // Right of the last knot: continuous there, then along its tangent.
+            double h = 1e-6, slope = (ns.getRes(new[] { 0, 5.0 }) - ns.getRes(new[] { 0, 5 - h })) / h;
+            Assert.Equal(0, ns.getRes(new[] { 0, 5 + h }), 1e-4);
+            Assert.Equal(2 * slope, ns.getRes(new[] { 0, 7.0 }), 1e-3);
 
             Func<double, double> cubic = x => 1 + x - 0.5 * x * x + 0.25 * Math.Pow(Math.Max(x - 1, 0), 3);
             double[,] data = new double[30, 2];

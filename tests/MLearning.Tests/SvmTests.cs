@@ -10,18 +10,23 @@ namespace MLearning.Tests
     /// <summary>SVMModel through libsvm's svm-train, and the two learners beside it: Zig and Unified.</summary>
     public class SvmTests : TestData
     {
-        [Fact]
-        public void J4_NuSvrRbf_AgreesWithSvmPredictReloadsAndDeletes()
+        [Theory]
+        [InlineData(Scale.Mean0STD1)]
+        [InlineData(Scale.Mean0)]
+        public void J4_NuSvrRbf_AgreesWithSvmPredictReloadsAndDeletes(Scale scale)
         {
             double[][] rows = Rows(200, 2, x => Math.Sin(x[1]) + 0.5 * x[2]);
-            Model model = M(Tool.LIB_SVM, T: 2, G: 0.5, C: 10, NU: 0.5, scale: Scale.Mean0STD1);
+            // Features away from 0, so that a row left uncentred predicts far off.
+            foreach (double[] r in rows)
+                r[1] += 10;
+            Model model = M(Tool.LIB_SVM, T: 2, G: 0.5, C: 10, NU: 0.5, scale: scale);
             MyMachine m = MyMachine.initFromTrainFile(Dir, Write("train.txt", rows), Dir, model);
             Assert.True(Rmse(m, rows) < 0.05);
 
             // svm-predict on the same rows, scaled as training scaled them.
             double[,] data = Utils.dataFileToArr(Dir + "train.txt", ref model);
             double[] means = null, vars = null, mins = null, maxs = null;
-            Utils.writeFile(Dir + "scaled.txt", Utils.scaleDataArr(data, Scale.Mean0STD1, ref means, ref vars, ref mins, ref maxs, -1, 1), FileFormat.LIB_SVM);
+            Utils.writeFile(Dir + "scaled.txt", Utils.scaleDataArr(data, scale, ref means, ref vars, ref mins, ref maxs, -1, 1), FileFormat.LIB_SVM);
             Process p = Process.Start("svm-predict", new[] { "-q", Dir + "scaled.txt", m.getModelFileName(), Dir + "out.txt" });
             p.WaitForExit();
             double[] expected = File.ReadAllLines(Dir + "out.txt").Select(s => double.Parse(s, CultureInfo.InvariantCulture)).ToArray();
@@ -62,6 +67,13 @@ namespace MLearning.Tests
             double[][] rows = Rows(40, 1, x => 3 * x[1] + 1);
             MyMachine m = MyMachine.initFromTrainFile(Dir, Write("train.txt", rows), Dir, M(Tool.Zig, T: 2));
             Assert.True(Rmse(m, rows) < 0.01);
+
+            // A curve the line cannot follow: the second round fits only what the first one left,
+            // so it does not add the first round's SVM again and worsen the fit.
+            rows = Rows(100, 1, x => x[1] + Math.Exp(1.3 * x[1]));
+            Write("curve.txt", rows);
+            double once = Rmse(MyMachine.initFromTrainFile(Dir, "curve.txt", Dir, M(Tool.Zig, T: 1)), rows);
+            Assert.True(Rmse(MyMachine.initFromTrainFile(Dir, "curve.txt", Dir, M(Tool.Zig, T: 2)), rows) < once + 1e-3);
         }
 
         [Fact]
