@@ -424,13 +424,9 @@ namespace MLearning
                         tempFile, modelDir, m);
                 // Takes this round's SVM fit off the targets too, so the next round fits only what
                 // both stages of this one left.
-                for (int j = 0; j < input.GetLength(0); j++)
-                {
-                    double[] vector = new double[input.GetLength(1)];
-                    for (int k = 0; k < vector.Length; k++)
-                        vector[k] = input[j, k];
-                    input[j, 0] -= genModels[2 * i + 1].getRes(vector);
-                }
+                double[][] rows = Utils.regArrToJagged(input);
+                for (int j = 0; j < rows.Length; j++)
+                    input[j, 0] -= genModels[2 * i + 1].getRes(rows[j]);
                 Utils.writeFile(tempFile, input, FileFormat.REGULAR);
                 // Both models of this round are in memory: their files go, so that the next round
                 // (and the next Zig) trains on its own residuals instead of loading these.
