@@ -181,14 +181,16 @@ namespace MLearning
 
             // Folds the scaling back into the intercept so coefficients apply to raw inputs: with
             // Mean0STD1, mean 10, variance 4 and scaled coefficient 3, the intercept drops by
-            // 3*10/2 = 15 and the raw slope is 3/2 = 1.5. Any other scale leaves both untouched,
-            // giving a zero slope.
+            // 3*10/2 = 15 and the raw slope is 3/2 = 1.5. Scale.True mapped [min, max] (skews and
+            // kurts here) onto -1..1; Scale.False left the inputs raw.
             for (int i = 0; i < means.Length; i++)
             {
                 if (model.scale == Scale.Mean0STD1)
                     tempCoeffs[0] -= (regVec[i, 0] * means[i]) / Math.Sqrt(vars[i]);
                 else if (model.scale == Scale.Mean0)
                     tempCoeffs[0] -= regVec[i, 0] * means[i];
+                else if (model.scale == Scale.True)
+                    tempCoeffs[0] -= regVec[i, 0] * (kurts[i] + skews[i]) / (kurts[i] - skews[i]);
 
             }
 
@@ -196,7 +198,9 @@ namespace MLearning
             {
                 if (model.scale == Scale.Mean0STD1)
                     tempCoeffs[i] = regVec[i - 1, 0] / Math.Sqrt(vars[i - 1]);
-                else if (model.scale == Scale.Mean0)
+                else if (model.scale == Scale.True)
+                    tempCoeffs[i] = 2 * regVec[i - 1, 0] / (kurts[i - 1] - skews[i - 1]);
+                else
                     tempCoeffs[i] = regVec[i - 1, 0];
             }
             m_coeff = new double[tempCoeffs.Length];
@@ -296,6 +300,8 @@ namespace MLearning
             string[] varLineArr = varLine.Split(tabChar);
             for (int i = 0; i < vars.Length; i++)
                 vars[i] = Convert.ToDouble(varLineArr[i]);
+            sw.Close();
+            sw.Dispose();
 
             double[] dummy = new double[1];
             PCR PCRModel = new PCR(dummy);
@@ -353,6 +359,8 @@ namespace MLearning
             sw.WriteLine();
 
             sw.Flush();
+            sw.Close();
+            sw.Dispose();
         }
 
         /// <summary>
@@ -540,12 +548,16 @@ namespace MLearning
                                     tempCoeffs[0] -= (RegCoefs[i, 0] * means[i]) / Math.Sqrt(vars[i]);
                                 else if (scale == Scale.Mean0)
                                     tempCoeffs[0] -= RegCoefs[i, 0] * means[i];
+                                else if (scale == Scale.True)
+                                    tempCoeffs[0] -= RegCoefs[i, 0] * (kurts[i] + skews[i]) / (kurts[i] - skews[i]);
                             }
                             for (int i = 1; i < tempCoeffs.Length; i++)
                             {
                                 if (scale == Scale.Mean0STD1)
                                     tempCoeffs[i] = RegCoefs[i - 1, 0] / Math.Sqrt(vars[i - 1]);
-                                else if (scale == Scale.Mean0)
+                                else if (scale == Scale.True)
+                                    tempCoeffs[i] = 2 * RegCoefs[i - 1, 0] / (kurts[i - 1] - skews[i - 1]);
+                                else
                                     tempCoeffs[i] = RegCoefs[i - 1, 0];
                             }
                             PCR model1 = new PCR(tempCoeffs);
@@ -577,6 +589,8 @@ namespace MLearning
                 coeffs[count] = Convert.ToDouble(line);
                 count++;
             }
+            sw.Close();
+            sw.Dispose();
             PCR model = new PCR(coeffs);
             model.m_modelFileName = modelDir + modelFileName;
             return model;

@@ -170,8 +170,6 @@ namespace MLearning {
                 vars[i] /= data.GetLength(0);
             }
             double[,] retVal = new double[data.GetLength(0), data.GetLength(1)];            
-            lower = -1;
-            upper = 1;
             if ( verbosity > 0 )
                 Console.WriteLine("scaling");
             for (int rowIndex = 0; rowIndex < retVal.GetLength(0); rowIndex++) {
@@ -191,6 +189,10 @@ namespace MLearning {
                         retVal[rowIndex, columnIndex] = lower + (upper - lower) * (data[rowIndex, columnIndex] - mins[columnIndex - 1]) / (maxs[columnIndex - 1] - mins[columnIndex - 1]);
                     }
                     else if (scale == Scale.Mean0STD1) {
+                        // A constant column has variance 0. Taking it as 1 maps every value to 0
+                        // instead of NaN; the caller receives the 1 through vars.
+                        if (vars[columnIndex - 1] == 0)
+                            vars[columnIndex - 1] = 1;
                         retVal[rowIndex, columnIndex] = (data[rowIndex, columnIndex] - means[columnIndex - 1]) / Math.Sqrt(vars[columnIndex - 1]);
                     }
                     else if (scale == Scale.Mean0) {
@@ -246,8 +248,6 @@ namespace MLearning {
             for (int i = 0; i < vars.Length; i++) {
                 vars[i] /= data.GetLength(0);
             }            
-            lower = -1;
-            upper = 1;
             if (verbosity > 0)
                 Console.WriteLine("scaling");
             for (int rowIndex = 0; rowIndex < data.GetLength(0); rowIndex++) {                
@@ -258,6 +258,8 @@ namespace MLearning {
                         data[rowIndex, columnIndex] = lower + (upper - lower) * (data[rowIndex, columnIndex] - mins[columnIndex - 1]) / (maxs[columnIndex - 1] - mins[columnIndex - 1]);
                     }
                     else if (scale == Scale.Mean0STD1) {
+                        if (vars[columnIndex - 1] == 0)
+                            vars[columnIndex - 1] = 1;
                         data[rowIndex, columnIndex] = (data[rowIndex, columnIndex] - means[columnIndex - 1]) / Math.Sqrt(vars[columnIndex - 1]);
                     }
                     else if (scale == Scale.Mean0) {
@@ -506,6 +508,12 @@ namespace MLearning {
                 }
                 if (scale == Scale.Mean0STD1) {
                     retVal[i + 1] = (input[i+1] - means[i]) / Math.Sqrt(vars[i]);
+                }
+                if (scale == Scale.Mean0) {
+                    retVal[i + 1] = input[i+1] - means[i];
+                }
+                if (scale == Scale.False) {
+                    retVal[i + 1] = input[i+1];
                 }
             }
             return retVal;

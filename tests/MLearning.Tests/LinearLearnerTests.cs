@@ -23,6 +23,11 @@ namespace MLearning.Tests
             Assert.Equal(m_rows.Average(r => Math.Pow(r[1] - mean1, 2)), saved.m_vars[0], 1e-9);
             AssertReloads(m, model, m_rows);
 
+            // A constant feature gets slope 0 instead of turning every coefficient into NaN.
+            double[][] withConstant = m_rows.Select(r => r.Concat(new[] { 5.0 }).ToArray()).ToArray();
+            RidgeRegression constant = RidgeRegression.initFromTrainFile2(Dir, Write("constant.txt", withConstant), Dir, model);
+            AssertClose(new[] { 1.0, 3, -2, 0 }, constant.m_coeff, 0.05);
+
             RidgeRegression.makeManyModels(Dir, "train.txt", Dir, new[] { 2.0, 50 });
             RidgeRegression swept = RidgeRegression.initFromTrainFile2(Dir, "train.txt", Dir, M(Tool.MY_RIDGE_REG, C: 50));
             swept.deleteModelFile();
@@ -67,6 +72,9 @@ namespace MLearning.Tests
             double r2;
             AssertClose(RegressionModel.calcRegressionModel(Utils.jaggedArrToReg(rows), true, out r2),
                         PCR.initFromTrainFile(Dir, "train.txt", Dir, M(Tool.PCR, D: 4, scale: Scale.Mean0)).m_coeff, 1e-6);
+            // Raw and min-max scaled inputs: the fitted slopes carry over to the raw inputs.
+            foreach (Scale scale in new[] { Scale.False, Scale.True })
+                Assert.True(Rmse(PCR.initFromTrainFile(Dir, "train.txt", Dir, M(Tool.PCR, D: 4, scale: scale)), rows) < 0.3 * Spread(rows));
         }
 
         [Fact]

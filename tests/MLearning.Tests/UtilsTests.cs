@@ -13,7 +13,7 @@ namespace MLearning.Tests
         [InlineData(Scale.False, 2, 5)]
         [InlineData(Scale.True, -0.6, 1)]
         [InlineData(Scale.Mean0, -2, 0)]
-        [InlineData(Scale.Mean0STD1, -0.53452248382484879, double.NaN)]
+        [InlineData(Scale.Mean0STD1, -0.53452248382484879, 0)]
         public void J21_ScaleDataArr_ScalesFeaturesAndKeepsTheTarget(Scale scale, double row1Col1, double row1Col2)
         {
             double[] means = null, vars = null, mins = null, maxs = null;
@@ -23,12 +23,22 @@ namespace MLearning.Tests
             Assert.Equal(row1Col1, scaled[1, 1], 1e-12);
             Assert.Equal(row1Col2, scaled[1, 2], 1e-12);
             Assert.Equal(new[] { 4.0, 5 }, means);
-            Assert.Equal(new[] { 14.0, 0 }, vars);
+            // Mean0STD1 takes a constant column's variance as 1.
+            Assert.Equal(new[] { 14.0, scale == Scale.Mean0STD1 ? 1 : 0 }, vars);
 
-            // Scaler applies the same statistics to a single row.
+            // Scaler and Utils.scaleInput apply the same statistics to a single row.
             double[] row = new Scaler(scale, mins, maxs, means, vars, -1, 1).scaleInput(new[] { 20.0, 2, 5 });
-            if (scale == Scale.True || scale == Scale.Mean0STD1)
-                Assert.Equal(row1Col1, row[1], 1e-12);
+            Assert.Equal(row1Col1, row[1], 1e-12);
+            double[,] limits = { { mins[0], maxs[0] }, { mins[1], maxs[1] } };
+            Assert.Equal(row1Col1, Utils.scaleInput(new[] { 20.0, 2, 5 }, scale, -1, 1, limits, means, vars)[1], 1e-12);
+
+            // Another target range: [min, max] maps onto it, in memory and through the file.
+            if (scale == Scale.True)
+            {
+                Assert.Equal(0.2, Utils.scaleDataArr(m_data, scale, ref means, ref vars, ref mins, ref maxs, 0, 1)[1, 1], 1e-12);
+                double[,] copy = (double[,])m_data.Clone();
+                Assert.Equal(0.2, Utils.scaleDataArrByFile(ref copy, scale, ref means, ref vars, ref mins, ref maxs, 0, 1)[1], 1e-12);
+            }
         }
 
         [Fact]
