@@ -229,8 +229,8 @@ namespace MLearning
                     writer3.Flush();
                     writer3.Close();
                     writer3.Dispose();
-                    // The failure is logged and rethrown, so no model file is written and the R
-                    // session is left open.
+                    cn.Close();
+                    // The failure is logged and rethrown, so no model file is written.
                     throw err; 
                 }
                 DateTime end = DateTime.Now;
@@ -375,9 +375,8 @@ namespace MLearning
             char[] charSeparators = new char[] { 'W','R' };
             String[] arrayStr = modelFile.Split(charSeparators);
             // Splitting on 'W' and 'R' leaves the W value in piece 1 and "R<value>.txt" in piece
-            // 2, assuming no other W or R appears in the file name; the W value must parse as an
-            // integer here.
-            int pcr = Convert.ToInt32(arrayStr[1]);
+            // 2, assuming no other W or R appears in the file name; W may be fractional.
+            double pcr = Convert.ToDouble(arrayStr[1]);
 
             PCR pcrObj = null;
             if (pcr != 0)
@@ -442,7 +441,7 @@ namespace MLearning
                 index++;
             }
             File.Delete("regTree.txt");
-            BoostedTree gbTree=new BoostedTree(trees, intersection,pcrObj,pcr);
+            BoostedTree gbTree=new BoostedTree(trees, intersection,pcrObj,Math.Sign(pcr));
             gbTree.m_modelFileName = modelDir + modelFile;
             return gbTree;
         }

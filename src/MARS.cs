@@ -109,6 +109,8 @@ namespace MLearning
             {
                 termIndices[i] = Convert.ToInt32(splittedRow[i]);
             }
+            sr.Close();
+            sr.Dispose();
 
             //now save terms
             for (int i = 0; i < auxCuts.GetLength(0); i++)
@@ -153,7 +155,7 @@ namespace MLearning
 
                 Console.WriteLine("reading train file");
                 DateTime dt1 = DateTime.Now;
-                sc.EvaluateNoReturn("data<-read.table(\"" + trainDir + trainFileName + "\")");
+                sc.EvaluateNoReturn("data<-read.table(\"" + (trainDir + trainFileName).Replace(@"\", @"\\") + "\")");
                 DateTime dt2 = DateTime.Now;
                 Console.WriteLine("finished reading data in" + (dt2 - dt1).TotalMinutes + " minutes");
 
@@ -188,6 +190,7 @@ namespace MLearning
                     sw.Flush();
                     sw.Close();
                     sw.Dispose();
+                    sc.Close();
                     throw err;
                 }
                 dt2 = DateTime.Now;

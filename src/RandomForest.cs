@@ -60,7 +60,7 @@ namespace MLearning
                 currDir = currDir.Replace(@"\", @"\\");
                 Console.WriteLine("reading train file");
                 DateTime dtB = DateTime.Now;
-                con.EvaluateNoReturn("data<-read.table(\"" + (trainDir + trainFileName) +"\")");
+                con.EvaluateNoReturn("data<-read.table(\"" + (trainDir + trainFileName).Replace(@"\", @"\\") +"\")");
                 DateTime dtE = DateTime.Now;
                 Console.WriteLine("finished reading data in" + (dtE - dtB).TotalMinutes + " minutes");
                 con.EvaluateNoReturn(" numOfParams = length(data)-1");
@@ -110,6 +110,7 @@ namespace MLearning
                     sw.Flush();
                     sw.Close();
                     sw.Dispose();
+                    con.Close();
                     // Rethrowing with "throw ex1" resets the stack trace. The error log above
                     // keeps the original exception text.
                     throw ex1;
@@ -247,7 +248,7 @@ namespace MLearning
             // directory is not part of modelFile, so the split sees
             // "RandomForest2#<train>#T..W..C<flag>R<count>.txt". This only works while the train
             // file name and the earlier parameter text contain no 'C' or 'R'.
-            int isClass = Convert.ToInt32(words1[2]);
+            double isClass = Convert.ToDouble(words1[2]);
 
             MLearning.PCR pcr = null;
             if (isClass != 0)

@@ -100,7 +100,7 @@ namespace MLearning
                 Console.WriteLine("reading train file");
 
                 DateTime t1 = DateTime.Now;
-                sc.EvaluateNoReturn("data<-read.table(\"" + (trainDir + trainFile).Replace("\"", "\\\"") + "\")");
+                sc.EvaluateNoReturn("data<-read.table(\"" + (trainDir + trainFile).Replace(@"\", @"\\").Replace("\"", "\\\"") + "\")");
                 DateTime t2 = DateTime.Now;
 
                 Console.WriteLine("finished reading data in" + (t2 - t1).TotalMinutes + " minutes");

@@ -99,6 +99,9 @@ namespace MLearning
                 // them for every ancestor.
                 int subTreeRoot = treeCopy.getSubTreeToCollapse(out val, out alpha);//subTreeRoot is the index of the tree to collapse. alpha is the smallest alpha that was found
                 
+                // -1: the tree is a single leaf and has nothing to collapse.
+                if (subTreeRoot == -1)
+                    break;
                 RTreeNode node;
                 // The copy shares RTreeNode instances only as they were copied; the update is
                 // written back to the original tree's dictionary so that the original keeps the

@@ -11,11 +11,19 @@ namespace MLearning.Tests
     {
         private readonly double[][] m_rows = Rows(150, 2, x => 3 * x[1] - 2 * x[2] + 1, noise: 0.1);
 
+        /// <summary>Trains from a folder whose name holds a backslash, as Windows paths do.</summary>
+        private MyMachine TrainInBackslashDir(Model model, double[][] rows)
+        {
+            Directory.CreateDirectory(Dir + @"win\data");
+            Write(@"win\data/train.txt", rows);
+            return MyMachine.initFromTrainFile(Dir + @"win\data/", "train.txt", Dir, model);
+        }
+
         [Fact]
         public void J2_RidgeReg_ExportsCoefficientsMeansAndVariances()
         {
             Model model = M(Tool.RIDGE_REG, C: 0.1);
-            MyMachine m = MyMachine.initFromTrainFile(Dir, Write("train.txt", m_rows), Dir, model);
+            MyMachine m = TrainInBackslashDir(model, m_rows);
 
             string[] lines = File.ReadAllLines(m.getModelFileName());
             Assert.Equal(3, lines.Length);
@@ -53,7 +61,7 @@ namespace MLearning.Tests
         public void J6_RandForest_FollowsTargetsAndReloads()
         {
             Model model = M(Tool.RAND_FOREST, T: 50, D: 5, G: 1, NU: 1, W: 1);
-            MyMachine m = MyMachine.initFromTrainFile(Dir, Write("train.txt", m_rows), Dir, model);
+            MyMachine m = TrainInBackslashDir(model, m_rows);
 
             Assert.True(Rmse(m, m_rows) < 0.2 * Spread(m_rows));
             AssertReloads(m, model, m_rows);
@@ -64,7 +72,7 @@ namespace MLearning.Tests
         {
             double[][] rows = Rows(150, 2, x => Math.Max(x[1] - 1, 0) * 4 - x[2]);
             Model model = M(Tool.MARS, D: 1);
-            MyMachine m = MyMachine.initFromTrainFile(Dir, Write("train.txt", rows), Dir, model);
+            MyMachine m = TrainInBackslashDir(model, rows);
 
             Assert.True(Rmse(m, rows) < 0.05);
             AssertReloads(m, model, rows);

@@ -24,11 +24,16 @@ namespace MLearning.Tests
             Assert.Equal(-5, m.getRes(new[] { 0, -2.0, 0 }), 0.5);
             AssertReloads(m, model, rows);
             Assert.Equal(Predict(m, rows), Predict(MyMachine.initFromTrainFile(Dir, "train.txt,valid.txt", Dir, model), rows));
+
+            // Too few rows to split: the tree stays one leaf, the mean target.
+            MyMachine leaf = MyMachine.initFromTrainFile(Dir, Write("few.txt", rows.Take(9).ToArray()) + ",valid.txt", Dir, model);
+            Assert.Equal(rows.Take(9).Average(r => r[0]), leaf.getRes(rows[0]), 1e-9);
         }
 
         [Theory]
         [InlineData(0, 0)]
         [InlineData(-1, 2)]
+        [InlineData(0.5, 2)]
         public void J9_MyBstTree_FollowsTargetAndReloads(double W, double R)
         {
             Model model = M(Tool.MY_BST_TREE, T: 60, D: 4, G: 0.2, NU: 0.8, C: 5, W: W, R: R);
@@ -64,6 +69,7 @@ namespace MLearning.Tests
         [Theory]
         [InlineData(0, 0)]
         [InlineData(-1, 2)]
+        [InlineData(0.5, 2)]
         public void J11_MyRandForest_PredictsAndReloads(double C, double R)
         {
             Model model = M(Tool.MY_RAND_FOREST, T: 20, D: 3, G: 1, NU: 1, W: 1, C: C, R: R);
