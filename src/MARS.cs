@@ -161,7 +161,7 @@ namespace MLearning
 
                 //forming parameters matrix
                 sc.EvaluateNoReturn(" numOfParams = length(data)-1");
-                int numOfParams = Convert.ToInt32((System.Double)sc.GetSymbol("numOfParams"));
+                int numOfParams = Convert.ToInt32(sc.GetSymbol("numOfParams"));
 
                 // Builds an n-by-p matrix of the input columns. R column i+1 takes data column
                 // i+2, because data column 1 is Y.

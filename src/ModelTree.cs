@@ -81,7 +81,7 @@ namespace MLearning
         {
             foreach (KeyValuePair<int, RTreeNode> p in m_nodes)
             {
-                RTreeNode currToSmooth = (RTreeNode)p.Value;
+                RTreeNode currToSmooth = p.Value;
                 
                 if (currToSmooth.m_leftIndex == -1) //leaf
                 {
@@ -430,8 +430,8 @@ namespace MLearning
                         n[0] = n[0] + numOfEqual;
                         n[1] = n[1] - numOfEqual;
 
-                        double currSE = ySES[0] - n[0] * Math.Pow(((double)inputSum[0] / (double)n[0]), 2);
-                        double currSE2 = ySES[1] - n[1] * Math.Pow(((double)inputSum[1] / (double)n[1]), 2);
+                        double currSE = ySES[0] - n[0] * Math.Pow((inputSum[0] / n[0]), 2);
+                        double currSE2 = ySES[1] - n[1] * Math.Pow((inputSum[1] / n[1]), 2);
                         // With an empty right side the mean divides by zero, so its error is
                         // defined as 0.
                         if (n[1] == 0)

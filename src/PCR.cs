@@ -144,7 +144,7 @@ namespace MLearning
             
             // W near 0 keeps plain SVD order, as in makeManyModels; any other W uses the
             // correlation ranking.
-            if (Math.Abs((double)model.W) < 0.00001)
+            if (Math.Abs(model.W) < 0.00001)
                 for (int i = 0; i < reOrderIndices.Length; i++)
                     reOrderIndices[i] = i;
             
@@ -278,7 +278,7 @@ namespace MLearning
             int ctr = 0;
             // Stops at the first line whose first character is '#'; a file with no such line runs
             // until the indexer fails past numV1 rows.
-            while (sw.Peek() != (int)'#')
+            while (sw.Peek() != '#')
             {
                 sampleLine = sw.ReadLine();
                 string[] sampleLineArr = sampleLine.Split(tabChar);
@@ -419,12 +419,12 @@ namespace MLearning
             bool allGenerated = true;
             foreach (var Wval in hyperParamsW)
             {
-                double W1 = (double) Wval;
+                double W1 = Wval;
                 foreach (var Dval in hyperParamsD)
                 {
                     foreach (var Cval in hyperParamsC)
                     {
-                        double C = (double)Cval;
+                        double C = Cval;
                         string modelName = "C" + C + "D" + Dval + "W" + W1 + "Scale" + scale;
                         string modelFileName = "PCR#" + trainFile + "#" + modelName + ".txt";
                         if (!File.Exists(modelDir + modelFileName))
@@ -481,7 +481,7 @@ namespace MLearning
 
             foreach (var Wval in hyperParamsW)
             {
-                double W2 = (double) Wval;
+                double W2 = Wval;
                 int[] usedIndices = new int[reOrderIndices.Length];
 
                 // W near 0 keeps SVD order; any other W uses the correlation ranking.
@@ -499,7 +499,7 @@ namespace MLearning
 
                 foreach (var Dval in hyperParamsD)
                 {
-                    int D = (int)Dval;
+                    int D = Dval;
                     
                     Console.WriteLine("calculating D = " + D);
                     GC.Collect();
@@ -516,7 +516,7 @@ namespace MLearning
 
                     foreach (var Cval in hyperParamsC)
                     {
-                        double C = (double)Cval;
+                        double C = Cval;
                         GC.Collect();
                         Console.WriteLine("calculating D = " + Dval + " C = " + C);
                         string modelName = "C" + C + "D" + Dval + "W" + W2 + "Scale" + scale;

@@ -5,7 +5,7 @@ using STATCONNECTORSRVLib;
 
 namespace MLearning
 {
-    public class RandomForest : MLearning.GeneralModel,MLearning.EnsembleLearner
+    public class RandomForest : GeneralModel,EnsembleLearner
     {
         //the ensemble
         private GeneralModel []m_trees;
@@ -22,7 +22,7 @@ namespace MLearning
         public RandomForest(String modelDir, String modelFile)
         {
             m_modelFileName = modelDir + modelFile;
-            m_trees = MLearning.RTree.getRTreeEnsemble(modelDir + modelFile);
+            m_trees = RTree.getRTreeEnsemble(modelDir + modelFile);
         }
 
         public int getPCRFlag() { return this.m_pcrFlag; }
@@ -38,7 +38,7 @@ namespace MLearning
         /// <summary>
         /// generate a random forest model from a train file.
         /// </summary>
-        public static MLearning.RandomForest initFromTrainFile(string trainDir, string trainFileName, string modelDir, Model model)
+        public static RandomForest initFromTrainFile(string trainDir, string trainFileName, string modelDir, Model model)
         {
             //make a unique file name to represent this model
             //RandomForest#train_file.txt#T24D10NU1G0.5W1.txt
@@ -66,7 +66,7 @@ namespace MLearning
                 con.EvaluateNoReturn(" numOfParams = length(data)-1");
                 // Column 1 of the table is the target Y, and the remaining length(data)-1 columns
                 // become features X1..Xn.
-                int numOfParams = Convert.ToInt32((double)con.GetSymbol("numOfParams"));
+                int numOfParams = Convert.ToInt32(con.GetSymbol("numOfParams"));
                 con.EvaluateNoReturn(" param = array(1:("+numOfParams+"*length(data[[1]])), dim = c(length(data[[1]]),"+numOfParams+"))");
                 for (int i = 0; i < numOfParams; i++)
                 {
@@ -128,7 +128,7 @@ namespace MLearning
 
             // Both paths reload from the file, so a freshly built model is read back the same way
             // as a cached one.
-            MLearning.RandomForest rf = MLearning.RandomForest.initFromModelFile(modelDir,modelFileName);
+            RandomForest rf = RandomForest.initFromModelFile(modelDir,modelFileName);
             rf.m_modelFileName = modelDir+modelFileName;
             return rf;
         }
@@ -140,7 +140,7 @@ namespace MLearning
             this.m_pcrFlag = pcrFlag;
         }
 
-        public static MLearning.RandomForest initFromTrainFile2(string trainDir, string trainFile,string modelDir, Model model)
+        public static RandomForest initFromTrainFile2(string trainDir, string trainFile,string modelDir, Model model)
         {
             String modelParamStr = "T" + model.T + "D" + model.D 
             + "NU" + model.NU + "G" + model.G 
@@ -171,7 +171,7 @@ namespace MLearning
                     {
                         isClass = true;
                     }
-                    Model param = new Model(-1,0.0,Math.Abs(model.C),-1,-1.0,(Int32)model.R,-1.0,Scale.Mean0STD1,Tool.PCR,true,-1,bestVec);
+                    Model param = new Model(-1,0.0,Math.Abs(model.C),-1,-1.0,(int)model.R,-1.0,Scale.Mean0STD1,Tool.PCR,true,-1,bestVec);
                     pcr = Utils.initParamPCRAndData(param,isClass,modelDir,trainDir, trainFile, ref data);
                 }
                 else
@@ -187,12 +187,12 @@ namespace MLearning
                 int seedMult = 0;
                 // NU is the fraction of rows drawn per tree, e.g. NU=0.5 with 1000 rows gives 500.
                 // data[0].Length is used as the row count, so data is indexed by column first.
-                int numOfSample = (Int32)Math.Floor(model.NU * data[0].Length);
+                int numOfSample = (int)Math.Floor(model.NU * data[0].Length);
                 Console.WriteLine("building model. start: " + DateTime.Now);
                 DateTime dtTB = DateTime.Now;
                 
                 DateTime dtTN;                
-                for (Int32 i = 0; i < trees.Length; i++)
+                for (int i = 0; i < trees.Length; i++)
                 {
                     if (i%10 == 0)
                     {
@@ -227,7 +227,7 @@ namespace MLearning
                     trees[i] = new RegressionTree(data, subTreeModel, subSet,model.G,ref seedMult);
                 }
                 //finish
-                MLearning.RandomForest rf = new MLearning.RandomForest(trees,pcr,(Int32)Math.Sign(model.C));
+                RandomForest rf = new RandomForest(trees,pcr,Math.Sign(model.C));
                 rf.toFile(modelDir + modelFileName);
                 rf.m_modelFileName = modelDir+modelFileName;
                 return rf;
@@ -235,7 +235,7 @@ namespace MLearning
             }
             else
             {
-                MLearning.RandomForest rf = MLearning.RandomForest.initFromModelFile2(modelDir, modelFileName);
+                RandomForest rf = RandomForest.initFromModelFile2(modelDir, modelFileName);
                 return rf;
             }
         }
@@ -250,7 +250,7 @@ namespace MLearning
             // file name and the earlier parameter text contain no 'C' or 'R'.
             double isClass = Convert.ToDouble(words1[2]);
 
-            MLearning.PCR pcr = null;
+            PCR pcr = null;
             if (isClass != 0)
             {
                 char[] delimiterChars2 = { '#' };
@@ -273,7 +273,7 @@ namespace MLearning
                 // The projection file name must match the one Utils.initParamPCRAndData wrote
                 // during training: D is the cluster count and W the class flag's absolute value.
                 string pcrName = "PCRParam#" + trainFile + "#" + "D" + clusterCount + "W" + Math.Abs(isClass) + "ScaleMean0STD1.txt";
-                pcr = MLearning.PCR.initFromModelFile3(modelDir, pcrName);
+                pcr = PCR.initFromModelFile3(modelDir, pcrName);
             }
             
             // The first pass only counts "#" separator lines so the tree array can be sized before
@@ -291,7 +291,7 @@ namespace MLearning
             }
             file.Close();
             file.Dispose();
-            GeneralModel[] trees = new MLearning.RegressionTree[countOfTrees];
+            GeneralModel[] trees = new RegressionTree[countOfTrees];
             file = new StreamReader(modelDir + modelFile);
             countOfTrees = 0;
             Console.WriteLine("reading random forest from file");
@@ -315,7 +315,7 @@ namespace MLearning
                     // A tree occupies its first line plus numOfRowInModelFile further lines. If
                     // that constant disagrees with RegressionTree.toFile, the blocks shift and "#"
                     // lines end up inside tree text.
-                    for (int i = 0; i < MLearning.RegressionTree.numOfRowInModelFile; i++)
+                    for (int i = 0; i < RegressionTree.numOfRowInModelFile; i++)
                     {
                         csvRow = file.ReadLine();
                         sw.WriteLine(csvRow);
@@ -325,7 +325,7 @@ namespace MLearning
                     sw.Dispose();
                     try
                     {
-                        trees[countOfTrees] = MLearning.RegressionTree.initFromModelFile("", "regTree.txt");
+                        trees[countOfTrees] = RegressionTree.initFromModelFile("", "regTree.txt");
                     }
                     catch (Exception e1)
                     {
@@ -341,7 +341,7 @@ namespace MLearning
 
             // isClass carries the sign of model.C, so this reproduces the pcrFlag that
             // initFromTrainFile2 stored.
-            MLearning.RandomForest rf = new MLearning.RandomForest(trees,pcr,(Int32)Math.Sign(isClass));
+            RandomForest rf = new RandomForest(trees,pcr,Math.Sign(isClass));
             rf.m_modelFileName = modelDir+modelFile;
             return  rf;
         }
@@ -350,7 +350,7 @@ namespace MLearning
         {
             // Writes each tree followed by a "#" line. initFromModelFile2 depends on exactly one
             // separator per tree.
-            for (Int32 i = 0; i < this.m_trees.Length; i++)
+            for (int i = 0; i < this.m_trees.Length; i++)
             {
                 RegressionTree reg = (RegressionTree)m_trees[i];
                 reg.toFile(fileName,true);
@@ -374,7 +374,7 @@ namespace MLearning
         {
             // The input passes through the optional projection first, so the trees see the same
             // features they were trained on.
-            double[] relevantInput = MLearning.Utils.getRelevantInput(input, this.m_pcr, m_pcrFlag);
+            double[] relevantInput = Utils.getRelevantInput(input, this.m_pcr, m_pcrFlag);
             //try and average
             double res = 0.0;
             for (int i = 0; i < m_trees.Length; i++)
@@ -382,7 +382,7 @@ namespace MLearning
                 res += m_trees[i].getRes(relevantInput);
             }
             // Plain mean of all tree outputs. An empty ensemble gives 0/0, which is NaN.
-            return res / (double)m_trees.Length;
+            return res / m_trees.Length;
         }
 
         /// <summary>
@@ -390,7 +390,7 @@ namespace MLearning
         /// </summary>
         public double getRes(double[] input, int minTreeIndex, int maxTreeIndex)
         {
-            double[] relevantInput = MLearning.Utils.getRelevantInput(input, m_pcr, m_pcrFlag);
+            double[] relevantInput = Utils.getRelevantInput(input, m_pcr, m_pcrFlag);
             //try and average
             double res = 0.0;
             // The range is half-open [min, max). Equal bounds divide by zero and give NaN.
@@ -398,11 +398,11 @@ namespace MLearning
             {
                 res += m_trees[i].getRes(relevantInput);
             }
-            return res / ((double)maxTreeIndex - (double)minTreeIndex);
+            return res / (maxTreeIndex - minTreeIndex);
         }
     }
 
-    internal class AverageCalculator : MLearning.GeneralModel
+    internal class AverageCalculator : GeneralModel
     {
         public double m_avg;
 

@@ -187,10 +187,10 @@ namespace MLearning
                 for (int i = 0; i < scaled_data.GetLength(0); i++)
                 {
                     if (i % 5000 == 0) Console.WriteLine("filling matrix " + i);
-                    B[i] = (double)((double)targetArr[i] - trainYIntercept);
+                    B[i] = targetArr[i] - trainYIntercept;
                     for (int j = 1; j < scaled_data.GetLength(1); j++)
                     {
-                        A[i, j - 1] = (double)((double)scaled_data[i, j]);
+                        A[i, j - 1] = scaled_data[i, j];
                     }
                 }
 
@@ -200,7 +200,7 @@ namespace MLearning
                 {
                     // The penalty is added only to the diagonal. C = 0 reduces this to ordinary
                     // least squares and may leave a singular system.
-                    ATA[i, i] = (double)((double)ATA[i, i] + (double)model.C);
+                    ATA[i, i] = ATA[i, i] + model.C;
                 }
 
 
@@ -216,11 +216,11 @@ namespace MLearning
                 coeffs[0] = trainYIntercept;
                 for (int i = 0; i < means.Length; i++)
                 {
-                    coeffs[0] -= (double)((double)x[i] * means[i] / Math.Sqrt(vars[i]));
+                    coeffs[0] -= x[i] * means[i] / Math.Sqrt(vars[i]);
                 }
                 for (int i = 1; i < coeffs.Length; i++)
                 {
-                    coeffs[i] = (double)((double)x[i - 1] / Math.Sqrt(vars[i - 1]));
+                    coeffs[i] = x[i - 1] / Math.Sqrt(vars[i - 1]);
                 }
 
                 RidgeRegression reg = new RidgeRegression(coeffs, means, vars);
@@ -252,10 +252,10 @@ namespace MLearning
                 for (int i = 0; i < scaled_data.GetLength(0); i++)
                 {
                     if (i % 5000 == 0) Console.WriteLine("filling matrix " + i);
-                    B[i] =  (double)((double)targetArr[i] - trainYIntercept);
+                    B[i] =  targetArr[i] - trainYIntercept;
                     for (int j = 1; j < scaled_data.GetLength(1); j++)
                     {
-                        A[i, j - 1] = (double)((double)scaled_data[i, j]);
+                        A[i, j - 1] = scaled_data[i, j];
                     }
                 }
 
@@ -263,7 +263,7 @@ namespace MLearning
 
                 for (int i = 0; i < ATA.Dimensions[0]; i++)
                 {
-                    ATA[i,i] = (double)((double)ATA[i,i] + (double)model.C);
+                    ATA[i,i] = ATA[i,i] + model.C;
                 }
 
 
@@ -275,11 +275,11 @@ namespace MLearning
                 coeffs[0] = trainYIntercept;
                 for (int i = 0; i < means.Length; i++)
                 {
-                    coeffs[0] -= (double)((double)x[i] * means[i] / Math.Sqrt(vars[i]));
+                    coeffs[0] -= x[i] * means[i] / Math.Sqrt(vars[i]);
                 }
                 for (int i = 1; i < coeffs.Length; i++)
                 {
-                    coeffs[i] =  (double)((double)x[i - 1] / Math.Sqrt(vars[i - 1]));
+                    coeffs[i] =  x[i - 1] / Math.Sqrt(vars[i - 1]);
                 }
 
                 RidgeRegression reg = new RidgeRegression(coeffs, means, vars);
@@ -354,7 +354,7 @@ namespace MLearning
 
             for (int i = 0; i < nRows; i++)
             {
-                B[i] = (double)((double)targetArr[i] - trainYIntercept);
+                B[i] = targetArr[i] - trainYIntercept;
             }
 
 
@@ -371,7 +371,7 @@ namespace MLearning
             {
                 for (int j = 0; j < ATA.Dimensions[1]; j++)
                 {
-                    ATA_backup[i, j] =(double)((double)ATA[i, j]);
+                    ATA_backup[i, j] =ATA[i, j];
                 }
             }
             
@@ -383,7 +383,7 @@ namespace MLearning
                 
                 for (int i = 0; i < ATA.Dimensions[0]; i++)
                 {
-                    ATA_backup[i, i] = (double)((double)ATA[i, i] + C);
+                    ATA_backup[i, i] = ATA[i, i] + C;
                 }
                 
 
@@ -398,11 +398,11 @@ namespace MLearning
                 coeffs[0] = trainYIntercept;
                 for (int i = 0; i < means.Length; i++)
                 {
-                    coeffs[0] -= (double)((double)x[i] * means[i] / Math.Sqrt(vars[i]));
+                    coeffs[0] -= x[i] * means[i] / Math.Sqrt(vars[i]);
                 }
                 for (int i = 1; i < coeffs.Length; i++)
                 {
-                    coeffs[i] = (double)((double)x[i - 1] / Math.Sqrt(vars[i - 1]));
+                    coeffs[i] = x[i - 1] / Math.Sqrt(vars[i - 1]);
                 }
 
                 ret[z] = new RidgeRegression(coeffs, means, vars);
