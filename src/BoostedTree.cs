@@ -138,11 +138,11 @@ namespace MLearning
         }
 
 
-        public BoostedTree(GeneralModel[] genModels, double intersection,PCR pcr,int pcrFlag)
+        public BoostedTree(GeneralModel[] genModels, double intercept,PCR pcr,int pcrFlag)
         {
             m_modelFileName = "";
             m_trees = genModels;
-            m_intercept = intersection;
+            m_intercept = intercept;
             m_treeNumForPred = genModels.Length;
             m_pcr = pcr;
             m_pcrFlag = pcrFlag;
@@ -260,26 +260,25 @@ namespace MLearning
         {
             GC.Collect(); 
             // This name also keys C and R, and its "W…R" segment is parsed back by
-            // initFromModelFile2 to recover the PCR flag and depth, so its format must stay in
+            // initFromModelFile2 to recover the PCR flag and component count, so its format must stay in
             // step with that parser.
             String stringParams = "T" + treeModel.T + "D" + treeModel.D + "NU" + treeModel.NU + "G" + treeModel.G + "C" + treeModel.C+ "W" + treeModel.W+ "R" + treeModel.R;
             String modelFile = "BoostedTree2#" + trainFileName + "#" + stringParams + ".txt";
             RegressionTree[] trees = new RegressionTree[treeModel.T]; 
-            double intersection = -1;
+            double intercept = -1;
             if (!File.Exists(modelDir + modelFile))
             {
-                double[] obsByTree = null; 
                 PCR pcrObj=null;
                 double[][] data = null;
-                // A nonzero W turns on PCR preprocessing; its sign chooses note0Reg and its
+                // A nonzero W turns on PCR preprocessing; its sign chooses useOriginal and its
                 // magnitude is passed to the PCR model.
                 if (Math.Abs(treeModel.W) > 0.0000001)
                 {
-                    bool note0Reg = false;
+                    bool useOriginal = false;
                     if (treeModel.W > 0)
-                        note0Reg = true;
-                    Model m = new Model(-1, 0, Math.Abs(treeModel.W), -1, -1, (int)treeModel.R, -1, Scale.Mean0STD1, Tool.PCR, true,-1,obsByTree);
-                    pcrObj = Utils.initParamPCRAndData(m, note0Reg, modelDir, trainDir, trainFileName, ref data);
+                        useOriginal = true;
+                    Model m = new Model(-1, 0, Math.Abs(treeModel.W), -1, -1, (int)treeModel.R, -1, Scale.Mean0STD1, Tool.PCR, true,-1,null);
+                    pcrObj = Utils.initParamPCRAndData(m, useOriginal, modelDir, trainDir, trainFileName, ref data);
                 }
                 else
                 {
@@ -293,9 +292,9 @@ namespace MLearning
 
                 // Row 0 of data is the response. It is centred on its mean, which becomes the
                 // intercept, so every tree fits residuals around zero.
-                intersection = dnAnalytics.Statistics.Statistics.Mean(data[0]);
+                intercept = dnAnalytics.Statistics.Statistics.Mean(data[0]);
                 for (int i = 0; i < data[0].Length; i++)
-                    data[0][i] -= intersection;
+                    data[0][i] -= intercept;
                 int dataNum = data[0].Length;
                 int minTerminalNodes = (int)Math.Ceiling((Math.Log(2 * treeModel.D + 2) / Math.Log(2) - 1));
                 // The value above is overwritten; trees are grown to D+1 terminal nodes and pruned
@@ -307,7 +306,7 @@ namespace MLearning
                 if (0 < treeModel.C && treeModel.C < 1)
                     leafSize = (int)Math.Floor(treeModel.C * treeModel.NU * dataNum);
                 
-                Model model = new Model(leafSize, -1, -1, -1, -1, minTerminalNodes, -1, Scale.False, Tool.REG_TREE, true,2,obsByTree);
+                Model model = new Model(leafSize, -1, -1, -1, -1, minTerminalNodes, -1, Scale.False, Tool.REG_TREE, true,2,null);
                 Console.WriteLine("building model. start: " + DateTime.Now);
                 DateTime start2 = DateTime.Now;
                 DateTime start3 = DateTime.Now;
@@ -356,7 +355,7 @@ namespace MLearning
                 Console.WriteLine("model built in " + (end2 - start2).TotalMinutes + " minutes");
                 // The flag stored is only the sign of W, and the same sign is written into the
                 // model file name through toFile's caller.
-                BoostedTree gbTree = new BoostedTree(trees, intersection,pcrObj,Math.Sign(treeModel.W)); 
+                BoostedTree gbTree = new BoostedTree(trees, intercept,pcrObj,Math.Sign(treeModel.W)); 
                 Console.WriteLine("writing model to file");
                 gbTree.toFile(modelDir + modelFile, Math.Sign(treeModel.W));
                 gbTree.m_modelFileName = modelDir+modelFile;
@@ -392,18 +391,18 @@ namespace MLearning
                     if (t < wordsOfModelFile.Length - 2)
                         fileName += "#";
                 }
-                // Drops the ".txt" suffix so only the R value remains; it serves as the depth in
-                // the PCR parameter file name.
-                String depStr = arrayStr[2].Substring(0, arrayStr[2].Length - 4);
-                int depth = Convert.ToInt32(depStr);
+                // Drops the ".txt" suffix so only the R value remains; it serves as the component
+                // count in the PCR parameter file name.
+                String numOfCompStr = arrayStr[2].Substring(0, arrayStr[2].Length - 4);
+                int numOfComp = Convert.ToInt32(numOfCompStr);
 
-                String PCRParamFile = "PCRParam#" + fileName + "#D" + depth + "W" + Math.Abs(pcr) + "ScaleMean0STD1.txt";
+                String PCRParamFile = "PCRParam#" + fileName + "#D" + numOfComp + "W" + Math.Abs(pcr) + "ScaleMean0STD1.txt";
                 pcrObj = PCR.initFromModelFile3(modelDir, PCRParamFile);
             }
 
             StreamReader reader = new StreamReader(modelDir + modelFile);
             String line=reader.ReadLine();
-            double intersection=Convert.ToDouble(line);
+            double intercept=Convert.ToDouble(line);
             int numOfLines = 0;
             while (reader.Peek() != -1)
             {
@@ -441,7 +440,7 @@ namespace MLearning
                 index++;
             }
             File.Delete("regTree.txt");
-            BoostedTree gbTree=new BoostedTree(trees, intersection,pcrObj,Math.Sign(pcr));
+            BoostedTree gbTree=new BoostedTree(trees, intercept,pcrObj,Math.Sign(pcr));
             gbTree.m_modelFileName = modelDir + modelFile;
             return gbTree;
         }
@@ -522,40 +521,40 @@ namespace MLearning
                         paramIndices.Add(pair.Key);
                     if (!dicFirstOccurrence.ContainsKey(pair.Key)) //documents first occurrence
                         dicFirstOccurrence.Add(pair.Key, i);
-                    double val;
-                    if (!numOfEachNode.TryGetValue(pair.Key, out val))
-                        val = 0;
-                    val = val + 1;
+                    double nodeCount;
+                    if (!numOfEachNode.TryGetValue(pair.Key, out nodeCount))
+                        nodeCount = 0;
+                    nodeCount = nodeCount + 1;
                     numOfEachNode.Remove(pair.Key);
-                    numOfEachNode.Add(pair.Key, val); 
+                    numOfEachNode.Add(pair.Key, nodeCount); 
 
-                    double val3;
-                    if (!dic.TryGetValue(pair.Key, out val3))
-                        val3 = 0;
-                    val3 += pair.Value;
+                    double improvement;
+                    if (!dic.TryGetValue(pair.Key, out improvement))
+                        improvement = 0;
+                    improvement += pair.Value;
                     dic.Remove(pair.Key);
-                    dic.Add(pair.Key, val3);
+                    dic.Add(pair.Key, improvement);
 
-                    double val4;
-                    if (!dicRank.TryGetValue(pair.Key, out val4))
-                        val4 = 0;
+                    double rankSum;
+                    if (!dicRank.TryGetValue(pair.Key, out rankSum))
+                        rankSum = 0;
                     // Improvement weighted by 1-based tree position; after dividing by the total
                     // improvement below it becomes the improvement-weighted mean tree position of
                     // the parameter.
-                    val4 = val4 + pair.Value * (i + 1);
+                    rankSum = rankSum + pair.Value * (i + 1);
                     dicRank.Remove(pair.Key);
-                    dicRank.Add(pair.Key, val4);
+                    dicRank.Add(pair.Key, rankSum);
                  }
             }
             double total = 0;
             foreach (KeyValuePair<int, double> pair in dic)
             {
                 total += pair.Value;
-                double val2;
-                if (dicRank.TryGetValue(pair.Key, out val2))
+                double rankSum;
+                if (dicRank.TryGetValue(pair.Key, out rankSum))
                 {
                     dicRank.Remove(pair.Key);
-                    dicRank.Add(pair.Key, val2 / pair.Value); 
+                    dicRank.Add(pair.Key, rankSum / pair.Value); 
                 }
                 else
                     dicRank.Add(pair.Key, -1); 
@@ -567,15 +566,15 @@ namespace MLearning
             Array.Sort(paramIndicesArray);
             for (int i = 0; i < paramIndicesArray.Length; i++)
             {
-                double val;
-                numOfEachNode.TryGetValue(paramIndicesArray[i], out val);
-                int val2;
-                dicFirstOccurrence.TryGetValue(paramIndicesArray[i], out val2);
-                double val3;
-                dic.TryGetValue(paramIndicesArray[i], out val3); 
+                double nodeCount;
+                numOfEachNode.TryGetValue(paramIndicesArray[i], out nodeCount);
+                int firstTree;
+                dicFirstOccurrence.TryGetValue(paramIndicesArray[i], out firstTree);
+                double improvement;
+                dic.TryGetValue(paramIndicesArray[i], out improvement); 
                 // Columns: share of total improvement, first tree index using it, node count, and
                 // share of all nodes. A total of zero gives NaN shares.
-                writer2.WriteLine(paramIndicesArray[i] + " " + (val3 / total) + " " + val2 + " " + val + " " + (val / totalNodeNum));
+                writer2.WriteLine(paramIndicesArray[i] + " " + (improvement / total) + " " + firstTree + " " + nodeCount + " " + (nodeCount / totalNodeNum));
             }
             writer2.WriteLine("-------ordered by node num-------------------");
             int[] paramIndicesArray2 = new int[dic.Count];
@@ -587,44 +586,44 @@ namespace MLearning
             }
             // The comparer sorts in descending order of value, so the most-used parameters come
             // first.
-            IComparer<int> myComparer = new myDicComparer(numOfEachNode);
-            Array.Sort(paramIndicesArray2,myComparer); 
+            IComparer<int> comparer = new myDicComparer(numOfEachNode);
+            Array.Sort(paramIndicesArray2, comparer); 
             
             for (int i = 0; i < paramIndicesArray2.Length; i++)
             {
                 int key = paramIndicesArray2[i];
-                double val3;
-                numOfEachNode.TryGetValue(key, out val3);
-                writer2.WriteLine(key + " " + (val3 / totalNodeNum));
+                double nodeCount;
+                numOfEachNode.TryGetValue(key, out nodeCount);
+                writer2.WriteLine(key + " " + (nodeCount / totalNodeNum));
                 writer2.Flush();
             }
             
             writer2.WriteLine("-------ordered by improv-------------------"); 
-            myComparer = new myDicComparer(dic);
-            Array.Sort(paramIndicesArray2, myComparer);
+            comparer = new myDicComparer(dic);
+            Array.Sort(paramIndicesArray2, comparer);
             
             for (int i = 0; i < paramIndicesArray2.Length; i++)
             {
                 int key = paramIndicesArray2[i];
-                double val3;
-                dic.TryGetValue(key, out val3);
+                double improvement;
+                dic.TryGetValue(key, out improvement);
                
-                double val4;
-                dicRank.TryGetValue(key, out val4);
-                writer2.WriteLine(key + " " + (val3 / total) + " " + val4);
+                double rank;
+                dicRank.TryGetValue(key, out rank);
+                writer2.WriteLine(key + " " + (improvement / total) + " " + rank);
                 writer2.Flush();
             }
             
             writer2.WriteLine("--------------------------");
-            myComparer = new myDicComparer(dicRank);
-            Array.Sort(paramIndicesArray2, myComparer);
+            comparer = new myDicComparer(dicRank);
+            Array.Sort(paramIndicesArray2, comparer);
             
             for (int i = 0; i < paramIndicesArray2.Length; i++)
             {
                 int key = paramIndicesArray2[i];
-                double val4;
-                dicRank.TryGetValue(key, out val4);
-                writer2.WriteLine(key + " " + val4);
+                double rank;
+                dicRank.TryGetValue(key, out rank);
+                writer2.WriteLine(key + " " + rank);
                 writer2.Flush();
             }
             

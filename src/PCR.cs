@@ -95,7 +95,7 @@ namespace MLearning
             : base(dummy)
         {
             double[,] dataArr = Utils.dataFileToArr(trainDir + trainFile, ref model);
-            double[] means = null, vars = null, skews = null, kurts = null;
+            double[] means = null, vars = null, mins = null, maxs = null;
             GC.Collect();
             double[] respVector = new double[dataArr.GetLength(0)];
             int noSamples = dataArr.GetLength(0);
@@ -106,7 +106,7 @@ namespace MLearning
             double[,] tempArr;
             try
             {
-                tempArr = Utils.scaleDataArr(dataArr, model.scale, ref means, ref vars, ref skews, ref kurts, -1, 1); 
+                tempArr = Utils.scaleDataArr(dataArr, model.scale, ref means, ref vars, ref mins, ref maxs, -1, 1); 
                 // Flattens predictors column by column, skipping the response column, to match the
                 // column-major layout the ILArray constructor receives below.
                 dataArrArr = new double[tempArr.GetLength(0) * (tempArr.GetLength(1) - 1)];
@@ -123,7 +123,7 @@ namespace MLearning
                 GC.Collect();
                 // Falls back to the file-based scaler when scaling in memory throws, which returns
                 // the flattened predictors directly.
-                dataArrArr = Utils.scaleDataArrByFile(ref dataArr, model.scale, ref means, ref vars, ref skews, ref kurts, -1, 1);
+                dataArrArr = Utils.scaleDataArrByFile(ref dataArr, model.scale, ref means, ref vars, ref mins, ref maxs, -1, 1);
                 GC.Collect();
             }
 
@@ -181,8 +181,8 @@ namespace MLearning
 
             // Folds the scaling back into the intercept so coefficients apply to raw inputs: with
             // Mean0STD1, mean 10, variance 4 and scaled coefficient 3, the intercept drops by
-            // 3*10/2 = 15 and the raw slope is 3/2 = 1.5. Scale.True mapped [min, max] (skews and
-            // kurts here) onto -1..1; Scale.False left the inputs raw.
+            // 3*10/2 = 15 and the raw slope is 3/2 = 1.5. Scale.True mapped [min, max] onto -1..1;
+            // Scale.False left the inputs raw.
             for (int i = 0; i < means.Length; i++)
             {
                 if (model.scale == Scale.Mean0STD1)
@@ -190,7 +190,7 @@ namespace MLearning
                 else if (model.scale == Scale.Mean0)
                     tempCoeffs[0] -= regVec[i, 0] * means[i];
                 else if (model.scale == Scale.True)
-                    tempCoeffs[0] -= regVec[i, 0] * (kurts[i] + skews[i]) / (kurts[i] - skews[i]);
+                    tempCoeffs[0] -= regVec[i, 0] * (maxs[i] + mins[i]) / (maxs[i] - mins[i]);
 
             }
 
@@ -199,7 +199,7 @@ namespace MLearning
                 if (model.scale == Scale.Mean0STD1)
                     tempCoeffs[i] = regVec[i - 1, 0] / Math.Sqrt(vars[i - 1]);
                 else if (model.scale == Scale.True)
-                    tempCoeffs[i] = 2 * regVec[i - 1, 0] / (kurts[i - 1] - skews[i - 1]);
+                    tempCoeffs[i] = 2 * regVec[i - 1, 0] / (maxs[i - 1] - mins[i - 1]);
                 else
                     tempCoeffs[i] = regVec[i - 1, 0];
             }
@@ -266,10 +266,10 @@ namespace MLearning
         /// </summary>
         public static PCR initFromModelFile3(string modelDir, string modelFileName)
         {
-            StreamReader sw = new StreamReader(modelDir + modelFileName);
-            char[] tabChar = { ' ' };
-            string firstLine = sw.ReadLine();
-            string[] firstLineArr = firstLine.Split(tabChar);
+            StreamReader sr = new StreamReader(modelDir + modelFileName);
+            char[] spaceChar = { ' ' };
+            string firstLine = sr.ReadLine();
+            string[] firstLineArr = firstLine.Split(spaceChar);
 
             int numV1 = Convert.ToInt32(firstLineArr[0]);
             int numV2 = Convert.ToInt32(firstLineArr[1]);
@@ -278,30 +278,30 @@ namespace MLearning
             int ctr = 0;
             // Stops at the first line whose first character is '#'; a file with no such line runs
             // until the indexer fails past numV1 rows.
-            while (sw.Peek() != '#')
+            while (sr.Peek() != '#')
             {
-                sampleLine = sw.ReadLine();
-                string[] sampleLineArr = sampleLine.Split(tabChar);
+                sampleLine = sr.ReadLine();
+                string[] sampleLineArr = sampleLine.Split(spaceChar);
                 for (int i = 0; i < sampleLineArr.Length; i++)
                 {
                     V1[ctr, i] = Convert.ToDouble(sampleLineArr[i]);
                 }
                 ctr++;
             }
-            sw.ReadLine();
-            string meanLine = sw.ReadLine();
-            string[] meanLineArr = meanLine.Split(tabChar);
+            sr.ReadLine();
+            string meanLine = sr.ReadLine();
+            string[] meanLineArr = meanLine.Split(spaceChar);
             double[] means = new double[numV1];
             for (int i = 0; i < means.Length; i++)
                 means[i] = Convert.ToDouble(meanLineArr[i]);
 
             double[] vars = new double[numV1];
-            string varLine = sw.ReadLine();
-            string[] varLineArr = varLine.Split(tabChar);
+            string varLine = sr.ReadLine();
+            string[] varLineArr = varLine.Split(spaceChar);
             for (int i = 0; i < vars.Length; i++)
                 vars[i] = Convert.ToDouble(varLineArr[i]);
-            sw.Close();
-            sw.Dispose();
+            sr.Close();
+            sr.Dispose();
 
             double[] dummy = new double[1];
             PCR PCRModel = new PCR(dummy);
@@ -440,13 +440,13 @@ namespace MLearning
 
             Model model = new Model();
             double[,] dataArr = Utils.dataFileToArr(trainDir + trainFile, ref model);
-            double[] means = null, vars = null, skews = null, kurts = null;
+            double[] means = null, vars = null, mins = null, maxs = null;
 
             double[] respVector;
             
             // Unlike the single-model constructor, the response column is taken after scaling,
             // from tempArr.
-            double[,] tempArr = Utils.scaleDataArr(dataArr, scale, ref means, ref vars, ref skews, ref kurts, -1, 1);
+            double[,] tempArr = Utils.scaleDataArr(dataArr, scale, ref means, ref vars, ref mins, ref maxs, -1, 1);
 
             respVector = new double[tempArr.GetLength(0)];
 
@@ -534,8 +534,8 @@ namespace MLearning
                             {
                                 Wclone[i, i] = Wclone[i, i] + C;
                             }
-                            ILArray<double> covRotClone = ILMath.multiply(covRot.T, respVec);
-                            ILArray<double> RegCoefs = ILMath.linsolve(Wclone, covRotClone);
+                            ILArray<double> RHS = ILMath.multiply(covRot.T, respVec);
+                            ILArray<double> RegCoefs = ILMath.linsolve(Wclone, RHS);
                             Console.WriteLine("original coeffs: ");
                             for (int i = 0; i < RegCoefs.Dimensions[0]; i++)
                                 Console.WriteLine(i + ": " + RegCoefs[i]);
@@ -549,14 +549,14 @@ namespace MLearning
                                 else if (scale == Scale.Mean0)
                                     tempCoeffs[0] -= RegCoefs[i, 0] * means[i];
                                 else if (scale == Scale.True)
-                                    tempCoeffs[0] -= RegCoefs[i, 0] * (kurts[i] + skews[i]) / (kurts[i] - skews[i]);
+                                    tempCoeffs[0] -= RegCoefs[i, 0] * (maxs[i] + mins[i]) / (maxs[i] - mins[i]);
                             }
                             for (int i = 1; i < tempCoeffs.Length; i++)
                             {
                                 if (scale == Scale.Mean0STD1)
                                     tempCoeffs[i] = RegCoefs[i - 1, 0] / Math.Sqrt(vars[i - 1]);
                                 else if (scale == Scale.True)
-                                    tempCoeffs[i] = 2 * RegCoefs[i - 1, 0] / (kurts[i - 1] - skews[i - 1]);
+                                    tempCoeffs[i] = 2 * RegCoefs[i - 1, 0] / (maxs[i - 1] - mins[i - 1]);
                                 else
                                     tempCoeffs[i] = RegCoefs[i - 1, 0];
                             }
@@ -571,26 +571,26 @@ namespace MLearning
         public static PCR initFromModelFile(string modelDir, string modelFileName)
         {
             
-            StreamReader sw = new StreamReader(modelDir + modelFileName);
+            StreamReader sr = new StreamReader(modelDir + modelFileName);
             int count = 0;
-            while (sw.Peek() != -1)
+            while (sr.Peek() != -1)
             {
-                sw.ReadLine();
+                sr.ReadLine();
                 count++;
             }
-            sw.Close();
-            sw.Dispose();
+            sr.Close();
+            sr.Dispose();
             double[] coeffs = new double[count];
-            sw = new StreamReader(modelDir + modelFileName);
+            sr = new StreamReader(modelDir + modelFileName);
             count = 0;
-            while (sw.Peek() != -1)
+            while (sr.Peek() != -1)
             {
-                string line = sw.ReadLine();
+                string line = sr.ReadLine();
                 coeffs[count] = Convert.ToDouble(line);
                 count++;
             }
-            sw.Close();
-            sw.Dispose();
+            sr.Close();
+            sr.Dispose();
             PCR model = new PCR(coeffs);
             model.m_modelFileName = modelDir + modelFileName;
             return model;

@@ -203,7 +203,7 @@ namespace MLearning
         public static GeneralModel[] getRTreeEnsemble(string ensembleFile)
         {
             StreamReader sr = System.IO.File.OpenText(ensembleFile);
-            int numOfpnnets = 0;
+            int numOfTrees = 0;
             int i;
             // The first pass only counts trees so the array can be sized; it assumes the line
             // count is a multiple of four.
@@ -213,10 +213,10 @@ namespace MLearning
                 {
                     sr.ReadLine();
                 }
-                numOfpnnets++;
+                numOfTrees++;
             }
             sr.Close(); sr.Dispose();
-            RTree[] regTrees = new RTree[numOfpnnets];
+            RTree[] regTrees = new RTree[numOfTrees];
             int count = 0;
             sr = System.IO.File.OpenText(ensembleFile);
             while (sr.Peek() != -1)

@@ -154,25 +154,23 @@ namespace MLearning
             String modelFileName = "RandomForest2#" + trainFile + "#" + modelParamStr + ".txt";
 
             double[][] data;
-            double[] bestVec;
             //if the model file does NOT exist - make it!
             if (!File.Exists(modelDir + modelFileName))
             {
                 PCR pcr = null;
-                bestVec = null;
                 data = null;
 
-                // A nonzero C enables the projection step. Its sign picks the class mode and its
+                // A nonzero C enables the projection step. Its sign picks useOriginal and its
                 // magnitude is passed as the projection parameter. R is truncated to an int.
                 if (Math.Abs(model.C) > 0.0000001)
                 {
-                    bool isClass = false;
+                    bool useOriginal = false;
                     if (model.C > 0)
                     {
-                        isClass = true;
+                        useOriginal = true;
                     }
-                    Model param = new Model(-1,0.0,Math.Abs(model.C),-1,-1.0,(int)model.R,-1.0,Scale.Mean0STD1,Tool.PCR,true,-1,bestVec);
-                    pcr = Utils.initParamPCRAndData(param,isClass,modelDir,trainDir, trainFile, ref data);
+                    Model param = new Model(-1,0.0,Math.Abs(model.C),-1,-1.0,(int)model.R,-1.0,Scale.Mean0STD1,Tool.PCR,true,-1,null);
+                    pcr = Utils.initParamPCRAndData(param,useOriginal,modelDir,trainDir, trainFile, ref data);
                 }
                 else
                 {
@@ -209,7 +207,7 @@ namespace MLearning
                         Console.WriteLine("tree build avg time: " + avgTime/1000.0 + " ETA: " + dtETA);
                         dtTB = DateTime.Now;
                     }
-                    Model subTreeModel = new Model(model.D, -1.0, -1, -1, -1.0, -1, -1.0, Scale.False, Tool.REG_TREE, true, 2, bestVec);
+                    Model subTreeModel = new Model(model.D, -1.0, -1, -1, -1.0, -1, -1.0, Scale.False, Tool.REG_TREE, true, 2, null);
                     int[] subSet = null;
                     // W equal to 1 (within 1e-5) means bootstrap sampling with replacement. Any
                     // other value samples without replacement.
@@ -244,14 +242,14 @@ namespace MLearning
         {
             char[] delimiterChars1 = {'C', 'R'};
             string[] words1 = modelFile.Split(delimiterChars1);
-            // Reads the text between the first 'C' and the following 'R' as the class flag. The
+            // Reads the text between the first 'C' and the following 'R' as the PCR setting. The
             // directory is not part of modelFile, so the split sees
-            // "RandomForest2#<train>#T..W..C<flag>R<count>.txt". This only works while the train
+            // "RandomForest2#<train>#T..W..C<setting>R<count>.txt". This only works while the train
             // file name and the earlier parameter text contain no 'C' or 'R'.
-            double isClass = Convert.ToDouble(words1[2]);
+            double pcrSetting = Convert.ToDouble(words1[2]);
 
             PCR pcr = null;
-            if (isClass != 0)
+            if (pcrSetting != 0)
             {
                 char[] delimiterChars2 = { '#' };
                 string[] words2 = modelFile.Split(delimiterChars2);
@@ -266,13 +264,13 @@ namespace MLearning
                         trainFile += "#";
                     }
                 }
-                // Drops the trailing ".txt" (4 chars) after R, so "R12.txt" gives cluster count
-                // 12.
-                string clusterCountStr = words1[3].Substring(0,words1[3].Length-4);
-                int clusterCount = Convert.ToInt32(clusterCountStr);
+                // Drops the trailing ".txt" (4 chars) after R, so "R12.txt" gives 12
+                // components.
+                string numOfCompStr = words1[3].Substring(0,words1[3].Length-4);
+                int numOfComp = Convert.ToInt32(numOfCompStr);
                 // The projection file name must match the one Utils.initParamPCRAndData wrote
-                // during training: D is the cluster count and W the class flag's absolute value.
-                string pcrName = "PCRParam#" + trainFile + "#" + "D" + clusterCount + "W" + Math.Abs(isClass) + "ScaleMean0STD1.txt";
+                // during training: D is the component count and W the setting's absolute value.
+                string pcrName = "PCRParam#" + trainFile + "#" + "D" + numOfComp + "W" + Math.Abs(pcrSetting) + "ScaleMean0STD1.txt";
                 pcr = PCR.initFromModelFile3(modelDir, pcrName);
             }
             
@@ -339,9 +337,9 @@ namespace MLearning
             file.Close();
             file.Dispose();
 
-            // isClass carries the sign of model.C, so this reproduces the pcrFlag that
+            // pcrSetting carries the sign of model.C, so this reproduces the pcrFlag that
             // initFromTrainFile2 stored.
-            RandomForest rf = new RandomForest(trees,pcr,Math.Sign(isClass));
+            RandomForest rf = new RandomForest(trees,pcr,Math.Sign(pcrSetting));
             rf.m_modelFileName = modelDir+modelFile;
             return  rf;
         }

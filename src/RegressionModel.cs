@@ -257,40 +257,39 @@ namespace MLearning
                 }
             }
 
-            // The thin SVD gives data_ag = w * diag(U) * V, read from the accessors as named here.
-            // U holds the singular values, V is the transposed right basis and w is the left
-            // basis.
+            // The thin SVD gives data_ag = U * S * VT: S holds the singular values, VT is the
+            // transposed right basis and U is the left basis.
             Svd svd = new Svd(data_ag, true);
-            DenseMatrix U = (DenseMatrix)svd.W();
-            DenseMatrix V = (DenseMatrix)svd.VT();
-            DenseMatrix w = (DenseMatrix)svd.U();
+            DenseMatrix S = (DenseMatrix)svd.W();
+            DenseMatrix VT = (DenseMatrix)svd.VT();
+            DenseMatrix U = (DenseMatrix)svd.U();
 
             // This is the pseudo-inverse of the singular value matrix, so its shape is the
-            // transpose of U's shape.
-            DenseMatrix u = new DenseMatrix(U.Columns, U.Rows);
+            // transpose of S's shape.
+            DenseMatrix SInv = new DenseMatrix(S.Columns, S.Rows);
 
-            for (int i = 0; i < u.Rows; i++)
+            for (int i = 0; i < SInv.Rows; i++)
             {
-                for (int j = 0; j < u.Columns; j++)
+                for (int j = 0; j < SInv.Columns; j++)
                 {
-                    u[i, j] = 0;
+                    SInv[i, j] = 0;
                 }
             }
 
             // Singular values at or below 1e-7 get a reciprocal of 0 instead of a huge one. This
             // keeps nearly dependent columns from blowing up the coefficients. For singular values
-            // 4 and 1e-9, u's diagonal is 0.25 and 0.
-            for (int i = 0; i < Math.Min(u.Rows, u.Columns); i++)
+            // 4 and 1e-9, SInv's diagonal is 0.25 and 0.
+            for (int i = 0; i < Math.Min(SInv.Rows, SInv.Columns); i++)
             {
-                if (Math.Abs(U[i, i]) > 0.0000001)
+                if (Math.Abs(S[i, i]) > 0.0000001)
                 {
-                    u[i, i] = 1 / U[i, i];
+                    SInv[i, i] = 1 / S[i, i];
                 }
             }
 
-            // coefficients = V^T * S^+ * w^T * y is the pseudo-inverse least-squares solution.
+            // coefficients = VT^T * S^+ * U^T * y is the pseudo-inverse least-squares solution.
             // When the design is rank deficient, it gives the minimum-norm answer.
-            DenseMatrix ans_c = (DenseMatrix)(V.Transpose() * u * w.Transpose() * data_ans);
+            DenseMatrix ans_c = (DenseMatrix)(VT.Transpose() * SInv * U.Transpose() * data_ans);
 
             double[] ans_d = new double[ans_c.Rows];
             for (int i = 0; i < ans_d.Length; i++)

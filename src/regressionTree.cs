@@ -224,13 +224,13 @@ namespace MLearning
                     numOfParamToTake = data.Length - 1;
                 // The seed goes up after every node, so each node draws its own parameter subset.
                 // It is passed by reference so the sequence carries across sibling subtrees.
-                int[] params1 = Utils.getSubSet(numOfParamToTake, data.Length-1, seed++);
-                ArrayList param1 = new ArrayList();
-                for (int i = 0; i < params1.Length; i++)
+                int[] paramSubset = Utils.getSubSet(numOfParamToTake, data.Length-1, seed++);
+                ArrayList validParams = new ArrayList();
+                for (int i = 0; i < paramSubset.Length; i++)
                 {
-                    param1.Add(params1[i]);
+                    validParams.Add(paramSubset[i]);
                 }
-                getCutParam(data, valid, param1, ref cutParam, ref cutIndex, ref cutVal, ref mse_Val, minSamplesInNode);
+                getCutParam(data, valid, validParams, ref cutParam, ref cutIndex, ref cutVal, ref mse_Val, minSamplesInNode);
             }
             if (cutParam == -1 || isLeaf)
                 isLeaf = true;
@@ -245,21 +245,21 @@ namespace MLearning
                 // cutIndex is the last position of the left group after sorting, so the left child
                 // gets cutIndex+1 samples. E.g. with 10 samples and cutIndex 3, left gets 4 and
                 // right gets 6.
-                int num11 = cutIndex + 1;
-                int num22 = valid.Length - num11;
+                int leftSize = cutIndex + 1;
+                int rightSize = valid.Length - leftSize;
                 // Both children need at least max(T, 2) samples, even when T is 0 or 1; otherwise
                 // the node becomes a leaf despite a valid cut.
-                if (num11 >= Math.Max(minSamplesInNode, 2) && num22 >= Math.Max(minSamplesInNode, 2))
+                if (leftSize >= Math.Max(minSamplesInNode, 2) && rightSize >= Math.Max(minSamplesInNode, 2))
                 {
                     //here we first split the index according to the param and the value
-                    int[] leftArr = new int[num11];
+                    int[] leftArr = new int[leftSize];
 
                     for (int i = 0; i < leftArr.Length; i++)
                     {
                         leftArr[i] = valid[i];
                     }
 
-                    int[] rightArr = new int[num22];
+                    int[] rightArr = new int[rightSize];
                     for (int i = 0; i < rightArr.Length; i++)
                     {
                         rightArr[i] = valid[cutIndex + 1 + i];
@@ -284,17 +284,16 @@ namespace MLearning
             }
             if (isLeaf == true)
             {
-                double[] rightArr = new double[valid.Length];
-                for (int i = 0; i < rightArr.Length; i++)
+                double[] leafTargets = new double[valid.Length];
+                for (int i = 0; i < leafTargets.Length; i++)
                 {
-                    rightArr[i] = data[0][valid[i]];
+                    leafTargets[i] = data[0][valid[i]];
                 }
-                double avg = dnAnalytics.Statistics.Statistics.Mean(rightArr); ;
+                double avg = dnAnalytics.Statistics.Statistics.Mean(leafTargets);
 
                 if (double.IsNaN(avg))
                 {
-                    int foo = 7;
-                    Console.WriteLine(foo);
+                    Console.WriteLine(7);
                 }
 
                 currentNode = new RTreeNode(avg, -1, -1, -1, -1, -1, valid.Length);
@@ -353,8 +352,8 @@ namespace MLearning
                             // never separates equal parameter values. j counts the group size.
                             while ( Math.Abs(splitVal - data[k][valid[i + 1]]) < 0.0000000001)
                             {
-                                double foo = data[k][valid[i + 1]];
-                                if (foo > 9999999)
+                                double nextVal = data[k][valid[i + 1]];
+                                if (nextVal > 9999999)
                                 {
                                     Console.WriteLine("foo");
                                 }
@@ -372,16 +371,16 @@ namespace MLearning
                         ySESs[0] = ySESs[0] + ySES; ySESs[1] = ySESs[1] - ySES;
                         counts[0] += j; counts[1] -= j;
 
-                        double foo1 = ySESs[0] - counts[0] * Math.Pow(ySums[0] / counts[0], 2);
-                        double foo2 = ySESs[1] - counts[1] * Math.Pow(ySums[1] / counts[1], 2);
+                        double leftSE = ySESs[0] - counts[0] * Math.Pow(ySums[0] / counts[0], 2);
+                        double rightSE = ySESs[1] - counts[1] * Math.Pow(ySums[1] / counts[1], 2);
                         // With an empty right side, the division gives NaN, so its deviation is
                         // forced to 0.
                         if (counts[1] == 0)
-                            foo2 = 0;
+                            rightSE = 0;
                         bool updateCutParams = false;
-                        if (foo1 + foo2 < SEMin && counts[0] >= minSamplesInNode && counts[1] >= minSamplesInNode)
+                        if (leftSE + rightSE < SEMin && counts[0] >= minSamplesInNode && counts[1] >= minSamplesInNode)
                         {
-                            SEMin = (foo1) + (foo2);
+                            SEMin = leftSE + rightSE;
                             updateCutParams = true;
                         }
 
@@ -390,10 +389,10 @@ namespace MLearning
                         if (updateCutParams)
                         {
                             cutParam = k; cutIndex = i;
-                            int foo = i + 1;
+                            int next = i + 1;
                             while (true)
                             {
-                                if (foo == valid.Length)
+                                if (next == valid.Length)
                                 {
                                     // With no larger value left, the threshold is placed just
                                     // above the last value. Otherwise it is the midpoint to the
@@ -401,12 +400,12 @@ namespace MLearning
                                     cutValue = splitVal + 0.0005;
                                     break;
                                 }
-                                if ((data[k][valid[foo]] - splitVal) > 0.00000001)
+                                if ((data[k][valid[next]] - splitVal) > 0.00000001)
                                 {
-                                    cutValue = 0.5 * (splitVal + data[k][valid[foo]]);
+                                    cutValue = 0.5 * (splitVal + data[k][valid[next]]);
                                     break;
                                 }
-                                foo++;
+                                next++;
                             }
                         }
                     }
@@ -419,11 +418,11 @@ namespace MLearning
         public double modelTreeUtilityFunction(double nodeMSE, double mse0, double mse1, double corr0, double corr1)
         {
             double mseMinus = (nodeMSE - mse0 - mse1) / (nodeMSE);
-            double foo = 0;
+            double lowCorrBonus = 0;
             if ( (Math.Abs(corr0) < 0.05) && (Math.Abs(corr1) < 0.05) )
-                foo = 0.5;
-            double bar = Math.Abs(corr0 - corr1);
-            return mseMinus * (1 + foo + bar);
+                lowCorrBonus = 0.5;
+            double corrDiff = Math.Abs(corr0 - corr1);
+            return mseMinus * (1 + lowCorrBonus + corrDiff);
         }
         /// <summary>
         /// Scales only leaf values. Internal-node values are thresholds and must stay unchanged.
