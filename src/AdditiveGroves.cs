@@ -254,9 +254,9 @@ namespace MLearning
                     RegressionTree[] nextGrove;
                     // Candidate 2 takes the D-tree grove at this size and appends a fresh tree.
                     // When D is 0 there is no entry, and it starts as a single tree.
-                    bool x = hash.TryGetValue(new GroveData(D, leaves[i]), out nextGrove);
+                    bool found = hash.TryGetValue(new GroveData(D, leaves[i]), out nextGrove);
                     RegressionTree[] candidate2 = new RegressionTree[1];
-                    if (x)
+                    if (found)
                     {
                         candidate2 = new RegressionTree[nextGrove.Length + 1];
                     }
@@ -268,14 +268,14 @@ namespace MLearning
                     converge(candidate2, leaves[i], minNodeSize, data, dataT, model, subset);
                     s2 = getRMSE(vData[0], candidate2, vDataT);
 
-                    RegressionTree[] t = candidate2;
+                    RegressionTree[] best = candidate2;
                     // Ties and the first size (where s1 stays 999999) go to candidate 2. The
                     // winner fills cell (D+1, size), which later cells build on.
                     if (s1 < s2)
                     {
-                        t = candidate1;
+                        best = candidate1;
                     }
-                    hash.Add(new GroveData(D + 1, leaves[i]), t);
+                    hash.Add(new GroveData(D + 1, leaves[i]), best);
 
                 }
             }
@@ -305,7 +305,6 @@ namespace MLearning
             }
 
 
-            /*###CONVERGE###*/
             int c = 0;
             // The backfitting starts with the tree that has the fewest nodes, which is normally
             // the fresh one, and then cycles through the trees in order.

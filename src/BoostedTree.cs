@@ -169,16 +169,14 @@ namespace MLearning
                 cn.EvaluateNoReturn("set.seed(0)");
                 cn.EvaluateNoReturn("memory.limit(size = 4000)");
                 
-                String curDir = Directory.GetCurrentDirectory();
-                // Backslashes are doubled for R string literals; the train path below uses forward
-                // slashes and escaped quotes for the same reason.
-                curDir = curDir.Replace("\\", "\\\\");
 
              
                 Console.WriteLine("reading train file");
                 
                 DateTime start1 = DateTime.Now;
 
+                // The train path uses forward slashes and escaped quotes to fit in an R string
+                // literal.
                 String trainPath = (trainDir + trainFileName).Replace("\\", "/").Replace("\"", "\\\"");
                 cn.EvaluateNoReturn("data<-read.table(\"" + trainPath + "\")");
                 DateTime endcoll = DateTime.Now;

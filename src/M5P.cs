@@ -285,14 +285,14 @@ namespace MLearning
 
                     // Node numbers are handed out depth-first: the left child gets the next number
                     // and the right child gets the number after the whole left subtree.
-                    int nextBFS = nodeNumber;
+                    int thisNode = nodeNumber;
                     nodeNumber = nodeNumber + 1;
                     int leftIndex = nodeNumber;
-                    CreateTree(data, dataT, valid1, ref nodeNumber, nextBFS,
+                    CreateTree(data, dataT, valid1, ref nodeNumber, thisNode,
                         minSamplesInNode, depth + 1, maxDepth, paramFrac, ref seed, ridgeCoeff);
                     nodeNumber = nodeNumber + 1;
                     int rightIndex = nodeNumber;
-                    CreateTree(data, dataT, valid2, ref nodeNumber, nextBFS, minSamplesInNode,
+                    CreateTree(data, dataT, valid2, ref nodeNumber, thisNode, minSamplesInNode,
                         depth + 1, maxDepth, paramFrac, ref seed, ridgeCoeff);
 
                     // The node stores the variance reduction SSR - mse as its split gain, and
@@ -1020,10 +1020,10 @@ namespace MLearning
         public Dictionary<int, double> toFile(string modelFile, bool append, int regCoeff)
         {
             Dictionary<int, double> featureImprovement = new Dictionary<int, double>();
-            StreamWriter sr = new StreamWriter(modelFile, append);
+            StreamWriter sw = new StreamWriter(modelFile, append);
 
-            double[] m_treeValues = new double[m_nodes.Count];
-            int[] m_splitAttrs = new int[m_nodes.Count];
+            double[] nodeNumbers = new double[m_nodes.Count];
+            int[] splitAttrs = new int[m_nodes.Count];
             double[] valuesForFile = new double[m_nodes.Count];
             int[] left = new int[m_nodes.Count];
             int[] right = new int[m_nodes.Count];
@@ -1035,16 +1035,16 @@ namespace MLearning
                 sortArr[i] = i;
             }
 
-            int wow = 0;
+            int ind = 0;
             foreach (KeyValuePair<int, RTreeNode> pr in m_nodes)
             {
                 RTreeNode nr = pr.Value;
-                m_treeValues[wow] = Convert.ToDouble(pr.Key);
-                m_splitAttrs[wow] = nr.m_intputVarIndex;
-                valuesForFile[wow] = nr.m_value;
-                left[wow] = nr.m_leftIndex;
-                right[wow] = nr.m_rightIndex;
-                numOfSampels[wow] = nr.m_numOfSamples;
+                nodeNumbers[ind] = Convert.ToDouble(pr.Key);
+                splitAttrs[ind] = nr.m_intputVarIndex;
+                valuesForFile[ind] = nr.m_value;
+                left[ind] = nr.m_leftIndex;
+                right[ind] = nr.m_rightIndex;
+                numOfSampels[ind] = nr.m_numOfSamples;
 
                 if (nr.m_intputVarIndex != -1)
                 {
@@ -1060,12 +1060,12 @@ namespace MLearning
                     featureImprovement.Add(nr.m_intputVarIndex, val);
                 }
 
-                wow++;
+                ind++;
             }
 
             // The keys are sorted by value so that the columns come out in ascending node-number
             // order, whatever the dictionary's order is.
-            var comparer = new myComparer(m_treeValues);
+            var comparer = new myComparer(nodeNumbers);
             Array.Sort(sortArr, comparer);
 
             for (int i = 0; i < numOfRowInModelFile; i++)
@@ -1074,49 +1074,49 @@ namespace MLearning
                 {
                     if (i == 0)
                     {
-                        sr.Write(m_splitAttrs[sortArr[j]] + " ");
+                        sw.Write(splitAttrs[sortArr[j]] + " ");
                     }
                     if (i == 1)
                     {
-                        sr.Write(valuesForFile[sortArr[j]] + " ");
+                        sw.Write(valuesForFile[sortArr[j]] + " ");
                     }
                     if (i == 2)
                     {
-                        sr.Write(left[sortArr[j]] + " ");
+                        sw.Write(left[sortArr[j]] + " ");
                     }
                     if (i == 3)
                     {
-                        sr.Write(right[sortArr[j]] + " ");
+                        sw.Write(right[sortArr[j]] + " ");
                     }
                     if (i == 4)
                     {
-                        sr.Write(m_treeValues[sortArr[j]] + " ");
+                        sw.Write(nodeNumbers[sortArr[j]] + " ");
                     }
                     if (i == 5)
                     {
-                        sr.Write(numOfSampels[sortArr[j]] + " ");
+                        sw.Write(numOfSampels[sortArr[j]] + " ");
                     }
                 }
-                sr.WriteLine("");
+                sw.WriteLine("");
             }
 
             foreach (KeyValuePair<int, RTreeNode> pr in m_nodes)
             {
                 if (pr.Value.m_regModels != null)
                 {
-                    sr.Write(pr.Key);
+                    sw.Write(pr.Key);
                     for (int i = 0; i < pr.Value.m_regModels[regCoeff].m_coeff.Length; i++)
                     {
-                        sr.Write(" " + pr.Value.m_regModels[regCoeff].m_coeff[i]);
+                        sw.Write(" " + pr.Value.m_regModels[regCoeff].m_coeff[i]);
                     }
-                    sr.WriteLine();
+                    sw.WriteLine();
                 }
 
             }
 
-            sr.Flush();
-            sr.Close();
-            sr.Dispose();
+            sw.Flush();
+            sw.Close();
+            sw.Dispose();
 
             return featureImprovement;
 

@@ -149,9 +149,6 @@ namespace MLearning
                 sc.Init("R");
                 sc.EvaluateNoReturn("library(mda)");
                 
-                string currDir;
-                currDir = Directory.GetCurrentDirectory();
-                currDir = currDir.Replace(@"\", @"\\");
 
                 Console.WriteLine("reading train file");
                 DateTime dt1 = DateTime.Now;

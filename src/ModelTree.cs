@@ -333,7 +333,7 @@ namespace MLearning
             ref int cutIndex, ref double cutValue, ref double newSE,
             int minSamplesInNode, double corrDiffCoeff, double lowCorrCoeff, double lowCorrThresh)
         {
-            double[] inputSum = new double[2];        //x1+...+x_n, x_(n+1)+...+x_total
+            double[] ySum = new double[2];        //y1+...+y_n, y_(n+1)+...+y_total
             double[] ySES = new double[2];              //y1^2+...+y_n^2, y_(n+1)^2+...+y_total^2
             int[] n = new int[2];                           //n,total-n
 
@@ -341,8 +341,8 @@ namespace MLearning
             double maxCorr2 = -1;
             double[] iProd = new double[2];
             double[] xSES = new double[2];
-            double[] xSD = new double[2];
-            double[] sum_xy = new double[2];
+            double[] corr = new double[2];
+            double[] xSum = new double[2];
 
             double totalY = Utils.getYSES(data[0], valid, 0, valid.Length);
             double totalMean = Utils.getYSum(data[0], valid, 0, valid.Length) / valid.Length;
@@ -365,8 +365,8 @@ namespace MLearning
 
                     // The left side starts empty and the right side holds everything. A range from
                     // 0 to 0 gives zero sums.
-                    inputSum[0] = Utils.getYSum(data[0], valid, 0, 0);
-                    inputSum[1] = Utils.getYSum(data[0], valid, 0, valid.Length);
+                    ySum[0] = Utils.getYSum(data[0], valid, 0, 0);
+                    ySum[1] = Utils.getYSum(data[0], valid, 0, valid.Length);
 
                     ySES[0] = Utils.getYSES(data[0], valid, 0, 0);
                     ySES[1] = Utils.getYSES(data[0], valid, 0, valid.Length);
@@ -377,8 +377,8 @@ namespace MLearning
                     iProd[1] = Utils.getIProd(data[0], data[j], valid, 0, valid.Length);
                     xSES[0] = Utils.getYSES(data[j], valid, 0, 0);
                     xSES[1] = Utils.getYSES(data[j], valid, 0, valid.Length);
-                    sum_xy[0] = 0;
-                    sum_xy[1] = Utils.getYSum(data[j], valid, 0, valid.Length);
+                    xSum[0] = 0;
+                    xSum[1] = Utils.getYSum(data[j], valid, 0, valid.Length);
 
                     for (int i = 0; i < valid.Length; i++)
                     {
@@ -423,15 +423,15 @@ namespace MLearning
                         double sumY = Utils.getYSum(data[0], valid, (i + 1 - numOfEqual), (i + 1));
                         double sesY = Utils.getYSES(data[0], valid, (i + 1 - numOfEqual), (i + 1));
 
-                        inputSum[0] = inputSum[0] + sumY;
-                        inputSum[1] = inputSum[1] - sumY;
+                        ySum[0] = ySum[0] + sumY;
+                        ySum[1] = ySum[1] - sumY;
                         ySES[0] = ySES[0] + sesY;
                         ySES[1] = ySES[1] - sesY;
                         n[0] = n[0] + numOfEqual;
                         n[1] = n[1] - numOfEqual;
 
-                        double currSE = ySES[0] - n[0] * Math.Pow((inputSum[0] / n[0]), 2);
-                        double currSE2 = ySES[1] - n[1] * Math.Pow((inputSum[1] / n[1]), 2);
+                        double currSE = ySES[0] - n[0] * Math.Pow((ySum[0] / n[0]), 2);
+                        double currSE2 = ySES[1] - n[1] * Math.Pow((ySum[1] / n[1]), 2);
                         // With an empty right side the mean divides by zero, so its error is
                         // defined as 0.
                         if (n[1] == 0)
@@ -449,41 +449,39 @@ namespace MLearning
                         double currXSum = Utils.getYSum(data[j], valid, (i + 1 - numOfEqual), (i + 1));
                         xSES[0] += currXSES;
                         xSES[1] -= currXSES;
-                        sum_xy[0] += currXSum;
-                        sum_xy[1] -= currXSum;
+                        xSum[0] += currXSum;
+                        xSum[1] -= currXSum;
 
-                        double[] xBar = new double[2];
-                        double[] xBarBar = new double[2];
+                        double[] yMean = new double[2];
+                        double[] xMean = new double[2];
 
-                        // In this loop xBar is the mean of Y and xBarBar is the mean of the
-                        // variable, despite the names. An empty side gives NaN here, which the
-                        // check below rejects.
+                        // An empty side gives NaN here, which the check below rejects.
                         for (int u = 0; u < 2; u++)
                         {
-                            xBar[u] = inputSum[u] / n[u];
-                            xBarBar[u] = sum_xy[u] / n[u];
+                            yMean[u] = ySum[u] / n[u];
+                            xMean[u] = xSum[u] / n[u];
 
                         }
 
-                        for (int u = 0; u < xSD.Length; u++)
+                        for (int u = 0; u < corr.Length; u++)
                         {
                             // Centered cross and square sums give the Pearson correlation between
                             // the variable and Y on each side.
-                            double Sxy = iProd[u] - xBar[u] * sum_xy[u] - xBarBar[u] * inputSum[u] + xBar[u] * xBarBar[u] * n[u];
-                            double Sxx = xSES[u] - 2 * xBarBar[u] * sum_xy[u] + Math.Pow(xBarBar[u], 2) * n[u];
-                            double Syy = ySES[u] - 2 * xBar[u] * inputSum[u] + Math.Pow(xBar[u], 2) * n[u];
-                            xSD[u] = (Sxy / Math.Sqrt(Sxx * Syy));
+                            double Sxy = iProd[u] - yMean[u] * xSum[u] - xMean[u] * ySum[u] + yMean[u] * xMean[u] * n[u];
+                            double Sxx = xSES[u] - 2 * xMean[u] * xSum[u] + Math.Pow(xMean[u], 2) * n[u];
+                            double Syy = ySES[u] - 2 * yMean[u] * ySum[u] + Math.Pow(yMean[u], 2) * n[u];
+                            corr[u] = (Sxy / Math.Sqrt(Sxx * Syy));
                         }
 
                         bool correctCorrSignSplit1 = true;
 
                         //it's sometimes possible to get PearsonCorr>1 even if there are distinct values in a param
-                        for (int w = 0; w < xSD.Length; w++)
+                        for (int w = 0; w < corr.Length; w++)
                         {
                             // Floating-point cancellation can push the correlation slightly past
                             // 1, and constant sides give NaN or infinity. Such candidates are
                             // skipped.
-                            if ((Math.Abs(xSD[w]) > 1) || Double.IsInfinity(xSD[w]) || Double.IsNaN(xSD[w]))
+                            if ((Math.Abs(corr[w]) > 1) || Double.IsInfinity(corr[w]) || Double.IsNaN(corr[w]))
                             {
                                 correctCorrSignSplit1 = false;
                             }
@@ -491,7 +489,7 @@ namespace MLearning
 
                         if (correctCorrSignSplit1)
                         {
-                            double utility = modelTreeUtilityFunction(oldSE, currSE, currSE2, xSD[0], xSD[1],
+                            double utility = modelTreeUtilityFunction(oldSE, currSE, currSE2, corr[0], corr[1],
                                 corrDiffCoeff, lowCorrCoeff, lowCorrThresh);
                             if (utility > maxUtility && ((currSE + currSE2) < oldSE) &&
                                     n[0] >= minSamplesInNode && n[1] >= minSamplesInNode)
@@ -504,8 +502,8 @@ namespace MLearning
 
                         if (validSplit)
                         {
-                            maxCorr = xSD[0];
-                            maxCorr2 = xSD[1];
+                            maxCorr = corr[0];
+                            maxCorr2 = corr[1];
                             cutParam = j;
                             cutIndex = i;
                             prevSE = currSE + currSE2;

@@ -335,16 +335,13 @@ namespace MLearning
         public static MyMachine initFromTrainFile(String trainDir, String trainFile, String modelDir, Model model)
         {
             // Training starts with no model file name, so the learner chooses where to save.
-            String modelFile = "";
-            return new MyMachine(trainDir, trainFile, modelDir, modelFile, model, false);
+            return new MyMachine(trainDir, trainFile, modelDir, "", model, false);
         }
 
         public static MyMachine initFromModelFile(String modelDir, String modelFile, Model model)
         {
             // Loading needs no training data, so the train paths are left empty.
-            String trainDir = "";
-            String trainFile = "";
-            return new MyMachine(trainDir, trainFile, modelDir, modelFile, model, true);
+            return new MyMachine("", "", modelDir, modelFile, model, true);
         }
 
         public double getRes(double[] input)
@@ -416,10 +413,9 @@ namespace MLearning
                 Utils.writeFile(tempFile, input, FileFormat.REGULAR);
 
                 //build svm model. 
-                double[] modelLambdas = null;
                 // Every round uses the same fixed SVM settings and ignores the caller's tuning.
                 // The only input from the caller's model is T, the number of rounds.
-                Model m = new Model(2, 0.1, -1, 0.00001, -1, 1, 0.2, Scale.Mean0STD1, Tool.LIB_SVM, false, -1, modelLambdas);
+                Model m = new Model(2, 0.1, -1, 0.00001, -1, 1, 0.2, Scale.Mean0STD1, Tool.LIB_SVM, false, -1, null);
                 genModels[2 * i + 1] = SVMModel.initFromTrainFile(Directory.GetCurrentDirectory() + Path.DirectorySeparatorChar,
                         tempFile, modelDir, m);
                 // Takes this round's SVM fit off the targets too, so the next round fits only what
@@ -442,8 +438,7 @@ namespace MLearning
         {
             // Loading from a model file yields a null model array, so getRes on such an instance
             // throws.
-            GeneralModel[] genModels = null;
-            return new Zig(genModels);
+            return new Zig(null);
         }
 
         public double getRes(double[] input)

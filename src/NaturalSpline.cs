@@ -39,8 +39,8 @@ namespace MLearning
 
 
             double[] h = new double[n];
-            double[] d = new double[n];
             double[] b = new double[n];
+            double[] d = new double[n];
             for (int i = 0; i < n; i++)
             {
                 // h[i] is the width of interval i. For example, knots at 1 and 4 give h = 3.
@@ -60,7 +60,7 @@ namespace MLearning
 
             /// Solving Tridiagonal Matrix
 
-            double[] ft = new double[n + 1];
+            double[] c = new double[n + 1];
             double[] A = new double[n + 1];
             double[] B = new double[n + 1];
             double[] p = new double[n + 1];
@@ -80,15 +80,15 @@ namespace MLearning
             }
 
             A[n] = 1; p[n] = 0;/// the boundary condition for the end point
-            ft[n] = 0;
+            c[n] = 0;
 
             for (int i = n - 1; i > -1; i--)
             {
-                // Back substitution yields ft, the quadratic coefficient. The linear term (d) and
-                // cubic term (b) of each segment are then derived from ft and the interval width.
-                ft[i] = p[i] - B[i] * ft[i + 1];
-                d[i] = (y[i + 1] - y[i]) / h[i] - h[i] * (ft[i + 1] + 2 * ft[i]) / 3;
-                b[i] = (ft[i + 1] - ft[i]) / (3 * h[i]);
+                // Back substitution yields c, the quadratic coefficient. The linear term (b) and
+                // cubic term (d) of each segment are then derived from c and the interval width.
+                c[i] = p[i] - B[i] * c[i + 1];
+                b[i] = (y[i + 1] - y[i]) / h[i] - h[i] * (c[i + 1] + 2 * c[i]) / 3;
+                d[i] = (c[i + 1] - c[i]) / (3 * h[i]);
 
             }
 
@@ -96,7 +96,7 @@ namespace MLearning
             for (int i = 0; i < n + 1; i++) xx[i] = data[i, 0];
             // The argument order maps the slope array to m_b and the cubic array to m_d. xx keeps
             // all n + 1 knots: the left ends of the n segments and the last x.
-            return new NaturalSpline(xx, y, d, ft, b);
+            return new NaturalSpline(xx, y, b, c, d);
 
         }
 

@@ -45,9 +45,9 @@ namespace MLearning
 		public static PolySpline init(double[,] data, double[] knots, int degree)
         {
             double[,] newData = manipulateData(data, knots, degree);
-            double sig;
-            double[] regModel = RegressionModel.calcRegressionModel(newData, true, out sig);
-            RegressionModel regMod = new RegressionModel(regModel);
+            double r;
+            double[] coeffs = RegressionModel.calcRegressionModel(newData, true, out r);
+            RegressionModel regMod = new RegressionModel(coeffs);
             return new PolySpline(regMod, knots, degree);
         }
         /// <summary>
@@ -61,9 +61,9 @@ namespace MLearning
 		public static double[] calcSpline(double[,] data, double[] knots, int degree)
         {
             double[,] newData = manipulateData(data, knots, degree);
-            double sig;
-            double[] regModel = RegressionModel.calcRegressionModel(newData, true, out sig);
-            return regModel;
+            double r;
+            double[] coeffs = RegressionModel.calcRegressionModel(newData, true, out r);
+            return coeffs;
         }
         /// <summary>
         /// polynom degree example: 3->[X,X^2,X^3]
@@ -130,9 +130,9 @@ namespace MLearning
         {
             // input[1] is the value to predict from. Slot 0 is set to 0 here, matching the layout
             // used in training, where column 0 held the target.
-            double id = input[1];
+            double value = input[1];
             double[] ans = new double[1+m_degree + m_knots.Length];
-            double[] addAnsRow = manipulteSingleInput(id, m_knots, m_degree);
+            double[] addAnsRow = manipulteSingleInput(value, m_knots, m_degree);
             ans[0] = 0;
             for (int j = 1; j < ans.Length; j++)
             {

@@ -55,9 +55,6 @@ namespace MLearning
                 // A fixed seed makes the R forest reproducible for the same file and parameters,
                 // which the file cache relies on.
                 con.EvaluateNoReturn("set.seed(0)");
-                string currDir = Directory.GetCurrentDirectory();
-                // currDir is escaped for an R string literal but is not used afterwards.
-                currDir = currDir.Replace(@"\", @"\\");
                 Console.WriteLine("reading train file");
                 DateTime dtB = DateTime.Now;
                 con.EvaluateNoReturn("data<-read.table(\"" + (trainDir + trainFileName).Replace(@"\", @"\\") +"\")");

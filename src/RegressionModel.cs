@@ -510,8 +510,7 @@ namespace MLearning
         /// </summary>
         public void toFile(string fileName)
         {
-            StreamWriter outFile;
-            outFile = new StreamWriter(fileName, false);
+            StreamWriter outFile = new StreamWriter(fileName, false);
             for (int i = 0; i < m_coeff.Length; i++)
             {
                 outFile.WriteLine(m_coeff[i]);

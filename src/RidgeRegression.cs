@@ -92,14 +92,12 @@ namespace MLearning
                 sc.EvaluateNoReturn("set.seed(0)");
                 
 
-                string currentFolder = Directory.GetCurrentDirectory();
-                // Backslashes are doubled so Windows paths survive inside R string literals.
-                currentFolder = currentFolder.Replace(@"\", @"\\");
 
 
                 Console.WriteLine("reading train file");
 
                 DateTime t1 = DateTime.Now;
+                // Backslashes are doubled so Windows paths survive inside R string literals.
                 sc.EvaluateNoReturn("data<-read.table(\"" + (trainDir + trainFile).Replace(@"\", @"\\").Replace("\"", "\\\"") + "\")");
                 DateTime t2 = DateTime.Now;
 
