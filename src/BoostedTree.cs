@@ -173,14 +173,14 @@ namespace MLearning
              
                 Console.WriteLine("reading train file");
                 
-                DateTime start1 = DateTime.Now;
+                DateTime readStart = DateTime.Now;
 
                 // The train path uses forward slashes and escaped quotes to fit in an R string
                 // literal.
                 String trainPath = (trainDir + trainFileName).Replace("\\", "/").Replace("\"", "\\\"");
                 cn.EvaluateNoReturn("data<-read.table(\"" + trainPath + "\")");
-                DateTime endcoll = DateTime.Now;
-                Console.WriteLine("finished reading data in" + (endcoll - start1).TotalMinutes + " minutes");
+                DateTime readEnd = DateTime.Now;
+                Console.WriteLine("finished reading data in" + (readEnd - readStart).TotalMinutes + " minutes");
 
                 cn.EvaluateNoReturn(" numOfParams = length(data)-1");
 

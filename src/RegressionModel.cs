@@ -115,12 +115,12 @@ namespace MLearning
                 ans_d[i] = ans_c.GetValue(new int[] { i, 0 });
             }
 
-            double[] data_gu = new double[data_ans.Dimensions[0]];
-            double[] data_fl = new double[data_ans.Dimensions[0]];
+            double[] fitted = new double[data_ans.Dimensions[0]];
+            double[] observed = new double[data_ans.Dimensions[0]];
 
             // The fitted values are recomputed from the design matrix. Starting from ans_d[0] and
             // skipping column 0 matches the dot product, because that column is all ones.
-            for (int i = 0; i < data_gu.Length; i++)
+            for (int i = 0; i < fitted.Length; i++)
             {
                 double ans_s=0;
                 if (intersect)
@@ -139,13 +139,13 @@ namespace MLearning
                     }
                 }
 
-                data_gu[i] = ans_s;
-                data_fl[i] = data_ans.GetValue(new int[] { i, 0 });
+                fitted[i] = ans_s;
+                observed[i] = data_ans.GetValue(new int[] { i, 0 });
             }
 
             // r is the correlation between observed and fitted targets, not a residual measure. It
             // rates fit quality on the training rows only.
-            r = Utils.getCorr2(data_fl, data_gu);
+            r = Utils.getCorr2(observed, fitted);
 
             return ans_d;
         }
@@ -194,10 +194,10 @@ namespace MLearning
                 ans_d[i] = ans_c[i,0];
             }
 
-            double[] data_gu = new double[data_ag.Rows];
-            double[] data_fl = new double[data_ag.Rows];
+            double[] fitted = new double[data_ag.Rows];
+            double[] observed = new double[data_ag.Rows];
 
-            for (int i = 0; i < data_gu.Length; i++)
+            for (int i = 0; i < fitted.Length; i++)
             {
                 double ans_s = 0;
                 if (intersect)
@@ -216,11 +216,11 @@ namespace MLearning
                     }
                 }
 
-                data_gu[i] = ans_s;
-                data_fl[i] = data_ans[i,0];
+                fitted[i] = ans_s;
+                observed[i] = data_ans[i,0];
             }
 
-            r = Correlation.Pearson(data_fl, data_gu);
+            r = Correlation.Pearson(observed, fitted);
 
             return ans_d;
         }
@@ -297,10 +297,10 @@ namespace MLearning
                 ans_d[i] = ans_c[i, 0];
             }
 
-            double[] data_gu = new double[data_ag.Rows];
-            double[] data_fl = new double[data_ag.Rows];
+            double[] fitted = new double[data_ag.Rows];
+            double[] observed = new double[data_ag.Rows];
 
-            for (int i = 0; i < data_gu.Length; i++)
+            for (int i = 0; i < fitted.Length; i++)
             {
                 double ans_s = 0;
                 if (intersect)
@@ -319,11 +319,11 @@ namespace MLearning
                     }
                 }
 
-                data_gu[i] = ans_s;
-                data_fl[i] = data_ans[i, 0];
+                fitted[i] = ans_s;
+                observed[i] = data_ans[i, 0];
             }
 
-            r = Correlation.Pearson(data_fl, data_gu);
+            r = Correlation.Pearson(observed, fitted);
 
             return ans_d;
         }
@@ -385,21 +385,21 @@ namespace MLearning
                     ans[i] = ans_c.GetValue(new int[] { i, 0 });
                 }
 
-                double[] data_gu=new double[data_ans.Dimensions[0]];
-                double[] data_fl=new double[data_ans.Dimensions[0]];
+                double[] fitted=new double[data_ans.Dimensions[0]];
+                double[] observed=new double[data_ans.Dimensions[0]];
 
-                for (int i = 0; i < data_gu.Length; i++)
+                for (int i = 0; i < fitted.Length; i++)
                 {
                     double ans_s = ans[0];
                     for (int s = 1; s < data_ag.Dimensions[1]; s++)
                     {
                         ans_s = ans_s + data_ag.GetValue(new int[] { i, s })*ans[s];
                     }
-                    data_gu[i] = ans_s;
-                    data_fl[i] = data_ans.GetValue(new int[] { i, 0 });
+                    fitted[i] = ans_s;
+                    observed[i] = data_ans.GetValue(new int[] { i, 0 });
                 }
 
-               r = Utils.getCorr2(data_fl, data_gu);
+               r = Utils.getCorr2(observed, fitted);
 
                return ans;
         }

@@ -170,8 +170,8 @@ namespace MLearning
             if (!File.Exists(modelDir + fileName))
             {
                 double[,] data = Utils.dataFileToArr(trainDir + trainFile, ref model);
-                double[] means = null, multiplier = null, vars = null, varDivisor = null;
-                double[,] scaled_data = Utils.scaleDataArr(data, Scale.Mean0STD1, ref means, ref vars, ref multiplier,ref varDivisor,-1d,1d);
+                double[] means = null, mins = null, vars = null, maxs = null;
+                double[,] scaled_data = Utils.scaleDataArr(data, Scale.Mean0STD1, ref means, ref vars, ref mins,ref maxs,-1d,1d);
 
                 data = null; System.GC.Collect();
 
@@ -236,8 +236,8 @@ namespace MLearning
         /// </summary>
         public static RidgeRegression initFromArr(double[,] dataArr, Model model)
         {
-                double[] means = null, multiplier = null, vars = null, varDivisor = null;
-                double[,] scaled_data = Utils.scaleDataArr(dataArr, Scale.Mean0STD1, ref means, ref vars, ref multiplier, ref varDivisor, -1d, 1d);
+                double[] means = null, mins = null, vars = null, maxs = null;
+                double[,] scaled_data = Utils.scaleDataArr(dataArr, Scale.Mean0STD1, ref means, ref vars, ref mins, ref maxs, -1d, 1d);
                 dataArr = null; System.GC.Collect();
 
                 ILNumerics.ILArray<double> A = ILNumerics.ILArray<double>.zeros(scaled_data.GetLength(0), scaled_data.GetLength(1) - 1);
@@ -296,7 +296,7 @@ namespace MLearning
             
             RidgeRegression[] ret = new RidgeRegression[hyperParams.Length];
 
-            double[] means = null, multiplier = null, vars = null, varDivisor = null;
+            double[] means = null, mins = null, vars = null, maxs = null;
             
             GC.Collect();
 
@@ -315,7 +315,7 @@ namespace MLearning
 
             try
             {
-                double[,] scaled_data = Utils.scaleDataArr(dataArr, Scale.Mean0STD1, ref means, ref vars, ref multiplier, ref varDivisor, -1d, 1d);
+                double[,] scaled_data = Utils.scaleDataArr(dataArr, Scale.Mean0STD1, ref means, ref vars, ref mins, ref maxs, -1d, 1d);
                 trains = new double[scaled_data.GetLength(0) * (scaled_data.GetLength(1) - 1)];
                 int cnt = 0;
                 // The feature columns are flattened column by column, because the ILArray
@@ -335,7 +335,7 @@ namespace MLearning
                 GC.Collect();
                 // If in-memory scaling throws, for example on running out of memory, a file-based
                 // scaling that returns the flat buffer directly is used instead.
-                trains = Utils.scaleDataArrByFile(ref dataArr, Scale.Mean0STD1, ref means, ref vars, ref multiplier, ref varDivisor, -1d, 1d);
+                trains = Utils.scaleDataArrByFile(ref dataArr, Scale.Mean0STD1, ref means, ref vars, ref mins, ref maxs, -1d, 1d);
                 GC.Collect();
             }
             

@@ -40,15 +40,15 @@ namespace MLearning {
 
         public static int[] getSubSet(int k, int n, int seed) {
             int[] retVal = new int[k];
-            int[] dumb = new int[n];
-            for (int i = 0; i < dumb.Length; i++) {
-                dumb[i] = i;
+            int[] pool = new int[n];
+            for (int i = 0; i < pool.Length; i++) {
+                pool[i] = i;
             }
             Random rand = new Random(seed);
             for (int i = 0; i < retVal.Length; i++) {
                 int curPick = rand.Next(n - i);
-                retVal[i] = dumb[curPick];
-                dumb[curPick] = dumb[n - i - 1];
+                retVal[i] = pool[curPick];
+                pool[curPick] = pool[n - i - 1];
             }            
             return retVal;
         }
@@ -401,13 +401,13 @@ namespace MLearning {
             }
             int[] dimArr = new int[2] { tempData.GetLength(0), tempData.GetLength(1) - 1 };
             ILDimension dim = new ILDimension(dimArr);
-            ILArray<double> data3 = new ILArray<double>(inputData, dim);
-            data3 = ILMath.multiply(data3, param.m_V);
+            ILArray<double> projected = new ILArray<double>(inputData, dim);
+            projected = ILMath.multiply(projected, param.m_V);
             int minIndivIndex = 0;
-            int maxIndivIndex = data3.Dimensions[1];            
+            int maxIndivIndex = projected.Dimensions[1];            
             if (useOriginal) {
                 minIndivIndex = tempData.GetLength(1) - 1;
-                maxIndivIndex = minIndivIndex + data3.Dimensions[1];                
+                maxIndivIndex = minIndivIndex + projected.Dimensions[1];                
             }            
             // data[0] holds the labels. Slots 1..minIndivIndex hold the original features when
             // useOriginal is set, and the remaining slots hold the projected components. For
@@ -415,7 +415,7 @@ namespace MLearning {
             // maxIndivIndex is 13 and data has 14 columns.
             data = new double[maxIndivIndex + 1][];
             for (int i = 0; i < data.Length; i++) {
-                data[i] = new double[data3.Dimensions[0]];
+                data[i] = new double[projected.Dimensions[0]];
             }                       
             for (int k = 0; k < data[0].Length; k++) {                
                 data[0][k] = tempData[k, 0];
@@ -426,12 +426,12 @@ namespace MLearning {
                         data[i][j] = tempData[j, i];
                     }
                     else {                        
-                        data[i][j] = data3.GetValue(new int[2] { j, i - 1 - minIndivIndex });
+                        data[i][j] = projected.GetValue(new int[2] { j, i - 1 - minIndivIndex });
                     }
                 }
             }            
             tempData = null;
-            data3 = null;
+            projected = null;
             System.GC.Collect();
             return param;
         }
