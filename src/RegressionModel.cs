@@ -73,16 +73,16 @@ namespace MLearning
         }
 
         /// <summary>
-        /// Column 0 of data is the target and columns 1.. are features. With intersect, a leading
-        /// column of ones is added and the first returned value is the intercept. Without it,
-        /// returned value k pairs with feature column k+1. For 3 columns and intersect, the result
-        /// has 3 values: intercept, then two weights.
+        /// Column 0 of data is the target and columns 1.. are features. With withIntercept, a
+        /// leading column of ones is added and the first returned value is the intercept. Without
+        /// it, returned value k pairs with feature column k+1. For 3 columns and withIntercept, the
+        /// result has 3 values: intercept, then two weights.
         /// </summary>
-        public static double[] calcRegressionModel2(double[,] data, bool intersect, out double r)
+        public static double[] calcRegressionModel2(double[,] data, bool withIntercept, out double r)
         {
             int attrCount = data.GetLength(1) - 1;
             int sampleCount = data.GetLength(0);
-            if (intersect)
+            if (withIntercept)
             {
                 attrCount = attrCount + 1;
             }
@@ -91,13 +91,13 @@ namespace MLearning
             for (int i = 0; i < data.GetLength(0); i++)
             {
                 data_ans[new int[] { i, 0 }] = data[i,0];
-                if (intersect)
+                if (withIntercept)
                 {
                     data_ag[new int[] { i, 0 }] = 1;
                 }
                 for (int j = 1; j < data.GetLength(1); j++)
                 {
-                    if (intersect)
+                    if (withIntercept)
                     {
                         data_ag[new int[] { i, j }] = data[i, j];
                     }
@@ -123,7 +123,7 @@ namespace MLearning
             for (int i = 0; i < fitted.Length; i++)
             {
                 double ans_s=0;
-                if (intersect)
+                if (withIntercept)
                 {
                     ans_s = ans_d[0];
                     for (int s = 1; s < data_ag.Dimensions[1]; s++)
@@ -154,11 +154,11 @@ namespace MLearning
         /// This has the same layout and outputs as calcRegressionModel2, but solves through the
         /// dnAnalytics SVD solver and uses Pearson correlation for r.
         /// </summary>
-        public static double[] calcRegressionModel3(double[,] data, bool intersect, out double r)
+        public static double[] calcRegressionModel3(double[,] data, bool withIntercept, out double r)
         {
             int attrCount = data.GetLength(1) - 1;
             int sampleCount = data.GetLength(0);
-            if (intersect)
+            if (withIntercept)
             {
                 attrCount = attrCount + 1;
             }
@@ -168,13 +168,13 @@ namespace MLearning
             for (int i = 0; i < data.GetLength(0); i++)
             {
                 data_ans[i, 0] = data[i, 0];
-                if (intersect)
+                if (withIntercept)
                 {
                     data_ag[i, 0] = 1;
                 }
                 for (int j = 1; j < data.GetLength(1); j++)
                 {
-                    if (intersect)
+                    if (withIntercept)
                     {
                         data_ag[i, j] = data[i, j];
                     }
@@ -200,7 +200,7 @@ namespace MLearning
             for (int i = 0; i < fitted.Length; i++)
             {
                 double ans_s = 0;
-                if (intersect)
+                if (withIntercept)
                 {
                     ans_s = ans_d[0];
                     for (int s = 1; s < data_ag.Columns; s++)
@@ -226,11 +226,11 @@ namespace MLearning
         }
 
 
-        public static double[] calcRegressionModel(double[,] data, bool intersect, out double r)
+        public static double[] calcRegressionModel(double[,] data, bool withIntercept, out double r)
         {
             int attrCount = data.GetLength(1) - 1;
             int sampleCount = data.GetLength(0);
-            if (intersect)
+            if (withIntercept)
             {
                 attrCount = attrCount + 1;
             }
@@ -240,13 +240,13 @@ namespace MLearning
             for (int i = 0; i < data.GetLength(0); i++)
             {
                 data_ans[i, 0] = data[i, 0];
-                if (intersect)
+                if (withIntercept)
                 {
                     data_ag[i, 0] = 1;
                 }
                 for (int j = 1; j < data.GetLength(1); j++)
                 {
-                    if (intersect)
+                    if (withIntercept)
                     {
                         data_ag[i, j] = data[i, j];
                     }
@@ -303,7 +303,7 @@ namespace MLearning
             for (int i = 0; i < fitted.Length; i++)
             {
                 double ans_s = 0;
-                if (intersect)
+                if (withIntercept)
                 {
                     ans_s = ans_d[0];
                     for (int s = 1; s < data_ag.Columns; s++)
